@@ -1,0 +1,15 @@
+using System.Windows.Controls;
+
+namespace SysSignInspectorPro.Views
+{
+    public partial class ReportsView : System.Windows.Controls.UserControl
+    {
+        /// <summary>
+        /// No code-behind logic; the content comes from the XAML.
+        /// </summary>
+        public ReportsView()
+        {
+            InitializeComponent();
+        }
+    }
+}

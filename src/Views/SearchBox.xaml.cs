@@ -1,0 +1,15 @@
+namespace SysSignInspectorPro.Views
+{
+    using System.Windows.Controls;
+
+    public partial class SearchBox : System.Windows.Controls.UserControl
+    {
+        /// <summary>
+        /// No code-behind logic; the content comes from the XAML.
+        /// </summary>
+        public SearchBox()
+        {
+            InitializeComponent();
+        }
+    }
+}
