@@ -144,7 +144,7 @@ public sealed class DriverRootkitAuditService
                     {
                         item.ServiceName = subName;
                     }
-                    if (item.Path == null && imagePath != null)
+                    if (string.IsNullOrEmpty(item.Path) && imagePath != null)
                     {
                         item.Path = imagePath;
                     }
@@ -167,14 +167,14 @@ public sealed class DriverRootkitAuditService
 
     private static void ReadLoadedModules(Dictionary<string, DriverAuditItem> map)
     {
-        foreach (var path in NativeMethods.GetLoadedDriverPaths())
+        foreach (var path in NativeMethods.GetLoadedDriverPaths().Select(NormalizePath).OfType<string>())
         {
             var name = Path.GetFileName(path);
             if (string.IsNullOrEmpty(name)) continue;
 
             var item = GetOrAdd(map, name);
             // Keeps any path already set by WMI or the registry.
-            item.Path ??= path;
+            if (string.IsNullOrEmpty(item.Path)) item.Path = path;
             item.Loaded = true;
             // Only replaces a blank or generic type, so kernel and file system driver labels from
             // earlier sources survive.

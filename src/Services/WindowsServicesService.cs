@@ -95,8 +95,10 @@ public sealed class WindowsServicesService
         var (ok, msg) = Invoke(item, "ChangeStartMode", new object[] { mode }, "start mode changed to " + mode);
         if (ok)
         {
-            item.StartMode = mode;
-            item.StartupTypeDisplay = StartupTypeText(mode, item.DelayedAutoStart);
+            // ChangeStartMode takes "Automatic", but Win32_Service reports (and the counts read)
+            // the start mode as "Auto".
+            item.StartMode = mode.Equals("Automatic", StringComparison.OrdinalIgnoreCase) ? "Auto" : mode;
+            item.StartupTypeDisplay = StartupTypeText(item.StartMode, item.DelayedAutoStart);
         }
         return (ok, msg);
     }

@@ -1,0 +1,93 @@
+using System.IO;
+using System.IO.Pipes;
+using System.Windows;
+
+namespace SysSignInspectorPro;
+
+/// <summary>
+/// Single-instance application: a second launch asks the running one to show its window, then
+/// exits.
+/// </summary>
+public partial class App : Application
+{
+    private const string MutexName = @"Local\SysSignInspectorPro.SingleInstance";
+    private const string PipeName = "SysSignInspectorPro.Show";
+
+    private Mutex? _instanceMutex;
+
+    /// <summary>Raised on the UI thread when another launch asked this instance to show itself.</summary>
+    public static event Action? ShowRequested;
+
+    /// <summary>Set before closing the main window when the user really exits (not close-to-tray).</summary>
+    public static bool ExitRequested { get; set; }
+
+    protected override void OnStartup(StartupEventArgs e)
+    {
+        _instanceMutex = new Mutex(true, MutexName, out bool createdNew);
+        if (!createdNew)
+        {
+            _instanceMutex.Dispose();
+            _instanceMutex = null;
+            SignalFirstInstance();
+            Shutdown();
+            return;
+        }
+
+        _ = Task.Run(ListenForShowRequests);
+        base.OnStartup(e);
+    }
+
+    protected override void OnExit(ExitEventArgs e)
+    {
+        ReleaseSingleInstanceLock();
+        base.OnExit(e);
+    }
+
+    /// <summary>
+    /// Lets an elevated copy of this program start while this one is still shutting down.
+    /// </summary>
+    public void ReleaseSingleInstanceLock()
+    {
+        if (_instanceMutex == null) return;
+        try { _instanceMutex.ReleaseMutex(); }
+        catch (ApplicationException) { /* not owned by this thread */ }
+        _instanceMutex.Dispose();
+        _instanceMutex = null;
+    }
+
+    private static void SignalFirstInstance()
+    {
+        try
+        {
+            using var client = new NamedPipeClientStream(".", PipeName, PipeDirection.Out);
+            client.Connect(2000);
+            client.WriteByte(1);
+        }
+        catch
+        {
+            /* the first instance is not listening; nothing else to do */
+        }
+    }
+
+    private void ListenForShowRequests()
+    {
+        while (true)
+        {
+            try
+            {
+                using var server = new NamedPipeServerStream(PipeName, PipeDirection.In, 1);
+                server.WaitForConnection();
+                server.ReadByte();
+                Dispatcher.BeginInvoke(() => ShowRequested?.Invoke());
+            }
+            catch (IOException)
+            {
+                /* a broken connection: wait for the next one */
+            }
+            catch
+            {
+                return;
+            }
+        }
+    }
+}
