@@ -361,8 +361,8 @@ namespace SysSignInspectorPro.ViewModels;
             ExportWmiItemCommand = new RelayCommand(_ => ExportWmiItem(SelectedWmiItem));
             WhitelistWmiCommand = new RelayCommand(_ => TrustWmi(SelectedWmiItem, toWhitelist: true));
             BlocklistWmiCommand = new RelayCommand(_ => TrustWmi(SelectedWmiItem, toWhitelist: false));
-            DisableWmiCommand = new RelayCommand(_ => DeleteWmi(SelectedWmiItem, removed: false));
-            RemoveWmiCommand = new RelayCommand(_ => DeleteWmi(SelectedWmiItem, removed: true));
+            DisableWmiCommand = new RelayCommand(_ => DeleteWmi(SelectedWmiItem, isRemove: false));
+            RemoveWmiCommand = new RelayCommand(_ => DeleteWmi(SelectedWmiItem, isRemove: true));
             // Load automatically so the tab isn't empty on first open.
             _ = LoadWmiAsync(record: false);
         }

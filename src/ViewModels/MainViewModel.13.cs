@@ -99,10 +99,7 @@ public sealed partial class MainViewModel : ObservableObject
         { "winlogon", "lsass", "csrss", "smss", "services", "svchost", "wininit", "system", "registry" };
 
     /// <summary>User has already reviewed this process (blocklisted or whitelisted).</summary>
-    private static bool IsReviewed(ProcessRecord r) => r.IsBlocklisted || r.IsWhitelisted;
-
-    // Pure ordinal substring check, no culture/locale features.
-    private static bool Contains(string? v, string q) => !string.IsNullOrEmpty(v) && v.Contains(q, StringComparison.OrdinalIgnoreCase);
+    private static bool IsTrustListed(ProcessRecord r) => r.IsBlocklisted || r.IsWhitelisted;
 
     // CSV cell escaping: quote if it contains a comma or an existing quote.
     private static string CsvCell(string? v)
@@ -114,21 +111,21 @@ public sealed partial class MainViewModel : ObservableObject
         return v.Contains(',') || v.Contains('"') ? "\"" + v.Replace("\"", "\"\"") + "\"" : v;
     }
 
-    private static bool IsSchemaFile(string f) => Path.GetFileName(f).ToLowerInvariant().Contains("schema");
+    private static bool IsNsrlSchemaFile(string f) => Path.GetFileName(f).ToLowerInvariant().Contains("schema");
 
-    private static bool Matches(string? v, string q) => !string.IsNullOrEmpty(v) && v.Contains(q, StringComparison.OrdinalIgnoreCase);
+    private static bool Ic(string? v, string q) => !string.IsNullOrEmpty(v) && v.Contains(q, StringComparison.OrdinalIgnoreCase);
 
-    private void CopyCommand(object? p)
+    private void CopyTaskCommand(object? p)
     {
         // An explicit row argument wins over the current selection; if both are null, a null value
         // is passed on.
         CopyToClipboard((p as ScheduledTaskItem ?? SelectedScheduledTask)?.Command, "command");
     }
-    private void CopyPath(object? p)
+    private void CopyTaskPath(object? p)
     {
         CopyToClipboard((p as ScheduledTaskItem ?? SelectedScheduledTask)?.ActionPath, "path");
     }
-    private void CopyHash(object? p)
+    private void CopyTaskHash(object? p)
     {
         CopyToClipboard((p as ScheduledTaskItem ?? SelectedScheduledTask)?.Sha256, "hash");
     }

@@ -539,8 +539,8 @@ public sealed partial class MainViewModel : ObservableObject
         try
         {
             // Without location checks a record with a path is Unknown, while one without a path is
-            // treated as Access_Denied.
-            record.Location = Settings.VerifyLocations ? _location.Classify(record.Path) : (record.HasPath ? LocationStatus.Unknown : LocationStatus.Access_Denied);
+            // treated as NoPath.
+            record.Location = Settings.VerifyLocations ? _location.Classify(record.Path) : (record.HasPath ? LocationStatus.Unknown : LocationStatus.NoPath);
             // The flag is reset here because the baseline step after the parallel loop sets it
             // again for changed hashes.
             record.HashChanged = false;
@@ -592,18 +592,18 @@ public sealed partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Without a path the level is always Unknown. Valid becomes Review in a suspicious location,
+    /// Without a path the level is always Unknown. Valid becomes Warning in a suspicious location,
     /// otherwise Secure. Invalid or Unsigned becomes Dangerous in a suspicious location, otherwise
-    /// Review. Any other signature state is Unknown.
+    /// Warning. Any other signature state is Unknown.
     /// </summary>
     private static ThreatLevel DeriveStatus(Models.ProcessRecord record)
     {
         if (!record.HasPath) return ThreatLevel.Unknown;
         return record.Signature switch
         {
-            Models.SignatureStatus.Valid => record.Location == LocationStatus.Suspicious ? ThreatLevel.Review : ThreatLevel.Secure,
+            Models.SignatureStatus.Valid => record.Location == LocationStatus.Suspicious ? ThreatLevel.Warning : ThreatLevel.Secure,
             Models.SignatureStatus.Invalid or Models.SignatureStatus.Unsigned =>
-                record.Location == LocationStatus.Suspicious ? ThreatLevel.Dangerous : ThreatLevel.Review,
+                record.Location == LocationStatus.Suspicious ? ThreatLevel.Dangerous : ThreatLevel.Warning,
             _ => ThreatLevel.Unknown
         };
     }

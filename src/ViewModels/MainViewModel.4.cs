@@ -29,7 +29,7 @@ public sealed partial class MainViewModel
         bool boot = d.StartType is DriverStartType.Boot or DriverStartType.System;
         bool suspiciousDir = IsSuspiciousDriverPath(d.Path);
         bool signed = d.Signature == SignatureStatus.Valid;
-        bool unsigned = d.Signature is SignatureStatus.Unsigned or SignatureStatus.InvalidSignature;
+        bool unsigned = d.Signature is SignatureStatus.Unsigned or SignatureStatus.Invalid;
         bool couldNotVerify = d.Signature is SignatureStatus.Unknown or SignatureStatus.NotFound or SignatureStatus.Error;
 
         // Mismatch means either the driver is loaded but absent from both WMI and the registry, or
@@ -172,7 +172,7 @@ public sealed partial class MainViewModel
 
         SignedDriversCount = Drivers.Count(d => d.Signature == SignatureStatus.Valid);
         UnsignedDriversCount = Drivers.Count(d => d.Signature is SignatureStatus.Unsigned
-                                                   or SignatureStatus.InvalidSignature);
+                                                   or SignatureStatus.Invalid);
         // Counts only unverifiable signatures. Unlike the "Hidden / Unknown" filter, it does not
         // add enumeration mismatches, so the card and the filter can disagree.
         HiddenUnknownCount = Drivers.Count(d => d.Signature is SignatureStatus.Unknown or SignatureStatus.NotFound or SignatureStatus.Error);
@@ -196,7 +196,7 @@ public sealed partial class MainViewModel
         {
             "Signed" => d.Signature == SignatureStatus.Valid,
             "Secure" => d.Status == DriverAuditStatus.Secure,
-            "Unsigned" => d.Signature is SignatureStatus.Unsigned or SignatureStatus.InvalidSignature,
+            "Unsigned" => d.Signature is SignatureStatus.Unsigned or SignatureStatus.Invalid,
             "Suspicious" => d.Status == DriverAuditStatus.Suspicious,
             "Hidden / Unknown" => d.Signature is SignatureStatus.Unknown or SignatureStatus.NotFound or SignatureStatus.Error || d.EnumerationMismatch,
             "Boot-start" => d.StartType is DriverStartType.Boot or DriverStartType.System,

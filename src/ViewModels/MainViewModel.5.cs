@@ -436,7 +436,7 @@ public sealed partial class MainViewModel : ObservableObject
         // for.
         if (HashScanning) { StopHashScan(); return; }
 
-        Func<CancellationToken, IEnumerable<(string name, int pid, string path)>> gatherer;
+        Func<CancellationToken, IEnumerable<(string path, int pid, string name)>> gatherer;
         string modeLabel;
         switch (mode)
         {
@@ -446,20 +446,20 @@ public sealed partial class MainViewModel : ObservableObject
                 // readable path are skipped because they can't be hashed.
                 gatherer = _ => _collector.Collect(true)
                     .Where(p => p.HasPath)
-                    .Select(p => (p.Name, p.Pid, p.Path!))
+                    .Select(p => (p.Path!, p.Pid, p.Name))
                     .ToList();
                 break;
             case "Critical":
                 modeLabel = "critical areas";
                 // Critical mode caps the walk at 20,000 executables and full mode at 80,000, so a
                 // run has a bounded length.
-                gatherer = token => EnumerateExecutables(CriticalRoots(), 20000, token).Select(f => (Path.GetFileName(f), 0, f));
+                gatherer = token => EnumerateExecutables(CriticalRoots(), 20000, token).Select(f => (f, 0, Path.GetFileName(f)));
                 break;
             // Any mode other than Active or Critical is treated as Full.
             default:
                 mode = "Full";
                 modeLabel = "full system";
-                gatherer = token => EnumerateExecutables(AllFixedDriveRoots(), 80000, token).Select(f => (Path.GetFileName(f), 0, f));
+                gatherer = token => EnumerateExecutables(AllFixedDriveRoots(), 80000, token).Select(f => (f, 0, Path.GetFileName(f)));
                 break;
         }
 

@@ -68,13 +68,14 @@ public sealed partial class MainViewModel : ObservableObject
             {
                 // One service instance for the whole scan: the hash database is
                 // opened and published once, not re-queried per file.
-                using var hashes = new HashReputationService();
-                hashes.Open(dbPath);
+                using var hashes = new HashReputationService().OpenLookup(dbPath)
+                    ?? throw new InvalidOperationException("The selected hash database could not be opened or its schema is not recognized.");
                 var scan = HashScanCore.Scan(source(token), dbName, hashes, progress, token, r =>
                 {
                     // Invoke blocks the worker until each row is added, so results appear in scan
-                    // order and the collection is only changed on the dispatcher thread.
-                    App.Current?.Dispatcher.Invoke(() => HashResults.Add(r));
+                    // order and the collection is only changed on the dispatcher thread. Rows past
+                    // HashDisplayCap are counted but not shown.
+                    App.Current?.Dispatcher.Invoke(() => { if (HashResults.Count < HashDisplayCap) HashResults.Add(r); });
                 });
                 // The final totals come from the scan result and overwrite whatever the last
                 // progress report set, since a queued progress callback may lag behind.

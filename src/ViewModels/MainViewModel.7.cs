@@ -176,7 +176,7 @@ public sealed partial class MainViewModel
             // If the snapshot throws partway, the processes collected so far still form the
             // baseline and count reports only those, so the rest will be flagged as new on the
             // first tick.
-            foreach (var r in _collector.Collect(includeDlls: true))
+            foreach (var r in _collector.Collect(true))
             {
                 _rtBaseline.Add(KeyOf(r));
                 count++;
@@ -298,7 +298,7 @@ public sealed partial class MainViewModel
     {
         var hits = new List<ProcessRecord>();
         IReadOnlyList<ProcessRecord> all;
-        try { all = _collector.Collect(includeDlls: true); }
+        try { all = _collector.Collect(true); }
         catch { return hits; }
 
         foreach (var r in all)
@@ -447,7 +447,7 @@ public sealed partial class MainViewModel
         AuditView.Filter = AuditFilter;
 
         // Disabled while an audit load is running.
-        RefreshAuditCommand = new RelayCommand(_ => _ = LoadAuditAsync(auto: true), _ => !AuditLoading);
+        RefreshAuditCommand = new RelayCommand(_ => _ = LoadAuditAsync(record: true), _ => !AuditLoading);
         SelectAuditTabCommand = new RelayCommand(p => AuditTab = p?.ToString() ?? "Overview");
         ViewAuditDetailsCommand = new RelayCommand(_ => ViewAuditDetails(SelectedAudit));
         CopyAuditUserCommand = new RelayCommand(_ => CopyToClipboard(SelectedAudit?.User, "user"));
@@ -458,8 +458,8 @@ public sealed partial class MainViewModel
         ExportAuditCommand = new RelayCommand(_ => ExportAudit(SelectedAudit));
         AddUserWatchlistCommand = new RelayCommand(_ => Watchlist(SelectedAudit?.User, "user"));
         AddIpWatchlistCommand = new RelayCommand(_ => Watchlist(SelectedAudit?.SourceIp, "IP"));
-        WhitelistAuditCommand = new RelayCommand(_ => TrustAudit(SelectedAudit, trust: true));
-        BlocklistAuditCommand = new RelayCommand(_ => TrustAudit(SelectedAudit, trust: false));
+        WhitelistAuditCommand = new RelayCommand(_ => TrustAudit(SelectedAudit, toWhitelist: true));
+        BlocklistAuditCommand = new RelayCommand(_ => TrustAudit(SelectedAudit, toWhitelist: false));
         DisableUserCommand = new RelayCommand(_ => DisableUser(SelectedAudit));
         RemoveFromAdminsCommand = new RelayCommand(_ => RemoveFromAdmins(SelectedAudit));
         StopRemoteToolCommand = new RelayCommand(_ => StopRemoteTool(SelectedAudit));
@@ -467,7 +467,7 @@ public sealed partial class MainViewModel
 
         // The load is started without awaiting, so construction continues while the audit fills
         // in.
-        LoadAuditAsync(auto: false);
+        LoadAuditAsync(record: false);
     }
 
     /// <summary>Filters the audit view by the selected tab.</summary>

@@ -227,7 +227,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// Keyed case-insensitively because Windows paths differ only by case; caches signature checks
     /// per executable so a periodic network refresh does not re-verify the same file.
     /// </summary>
-    private readonly Dictionary<string, (SignatureStatus status, string signer)> _netSigCache = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, (SignatureStatus Status, string Publisher)> _netSigCache = new(StringComparer.OrdinalIgnoreCase);
     private readonly HashSet<string> _blockedIps = new(StringComparer.OrdinalIgnoreCase);
     /// <summary>
     /// Previous listening-port set, compared on each refresh to detect newly opened ports.
