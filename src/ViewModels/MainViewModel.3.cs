@@ -86,10 +86,20 @@ public sealed partial class MainViewModel : ObservableObject
             return;
         }
 
-        var scope = filteredOnly ? "filtered" : "all";
+        await ExportRowsWithDialogAsync(rows, filteredOnly ? "filtered" : "all",
+            filteredOnly ? "Export filtered results" : "Export all processes");
+    }
+
+    /// <summary>Exports one row, through the same report writers as the full export.</summary>
+    private Task ExportDetailsAsync(ProcessRecord? record) => record == null
+        ? Task.CompletedTask
+        : ExportRowsWithDialogAsync(new List<ProcessRecord> { record }, "selected", "Export process details");
+
+    private async Task ExportRowsWithDialogAsync(List<ProcessRecord> rows, string scope, string title)
+    {
         var dialog = new SaveFileDialog
         {
-            Title = filteredOnly ? "Export filtered results" : "Export all processes",
+            Title = title,
             FileName = $"SysSignReport_{scope}_{DateTime.Now:yyyyMMdd_HHmmss}",
             DefaultExt = "csv",
             Filter = "CSV file (*.csv)|*.csv|HTML report (*.html)|*.html|JSON file (*.json)|*.json",

@@ -4,9 +4,11 @@ using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
+using System.Windows;
 using System.Windows.Input;
 using SysSignInspectorPro.Helpers;
 using SysSignInspectorPro.Models;
+using SysSignInspectorPro.Services;
 
 namespace SysSignInspectorPro.ViewModels;
 
@@ -472,4 +474,177 @@ public sealed partial class MainViewModel
     public ICommand BlocklistExtCommand { get; private set; } = null!;
     public ICommand DisableExtCommand { get; private set; } = null!;
     public ICommand RemoveExtCommand { get; private set; } = null!;
+
+    private void InitializeExtensions()
+    {
+        ExtensionsView = System.Windows.Data.CollectionViewSource.GetDefaultView(AllExtensions);
+        ExtensionsView.Filter = ExtensionFilter;
+
+        RefreshExtensionsCommand = new RelayCommand(_ => _ = LoadExtensionsAsync(record: true), _ => !ExtLoading);
+        SelectBrowserFilterCommand = new RelayCommand(p => ExtBrowserFilter = p?.ToString() ?? "All");
+        // Row buttons pass their own item; toolbar buttons pass none and act on the selection.
+        ViewExtDetailsCommand = new RelayCommand(p => ViewExtDetails(p as BrowserExtensionItem ?? SelectedExtension));
+        OpenExtFolderCommand = new RelayCommand(p => OpenExtFolder(p as BrowserExtensionItem ?? SelectedExtension));
+        CopyExtIdCommand = new RelayCommand(p => CopyToClipboard((p as BrowserExtensionItem ?? SelectedExtension)?.ExtensionId, "extension ID"));
+        CopyExtPathCommand = new RelayCommand(p => CopyToClipboard((p as BrowserExtensionItem ?? SelectedExtension)?.Path, "path"));
+        CopyExtPermissionsCommand = new RelayCommand(p => CopyToClipboard((p as BrowserExtensionItem ?? SelectedExtension)?.PermissionsText, "permissions"));
+        ExportExtInfoCommand = new RelayCommand(p => ExportExtInfo(p as BrowserExtensionItem ?? SelectedExtension));
+        WhitelistExtCommand = new RelayCommand(p => TrustExtension(p as BrowserExtensionItem ?? SelectedExtension, toWhitelist: true));
+        BlocklistExtCommand = new RelayCommand(p => TrustExtension(p as BrowserExtensionItem ?? SelectedExtension, toWhitelist: false));
+        // The scan only reads the profiles, so disabling or removing is left to the browser's
+        // own extensions page, opened on that extension.
+        DisableExtCommand = new RelayCommand(p => OpenBrowserExtensionsPage(p as BrowserExtensionItem ?? SelectedExtension));
+        RemoveExtCommand = new RelayCommand(p => OpenBrowserExtensionsPage(p as BrowserExtensionItem ?? SelectedExtension));
+
+        // Loaded at start, like the WMI section, so the tab is filled on first open.
+        _ = LoadExtensionsAsync(record: false);
+    }
+
+    private async Task LoadExtensionsAsync(bool record = false)
+    {
+        ExtLoading = true;
+        var sw = Stopwatch.StartNew();
+        AllExtensions.Clear(); RaiseExtCounts();
+        BrowserExtensionsService.Result result;
+        try
+        {
+            // Reading the profiles and classifying run off the UI thread; the items are added
+            // after the await, back on the calling context.
+            result = await Task.Run(() =>
+            {
+                var r = _extensions.Enumerate();
+                foreach (var e in r.Extensions) { var (risk, why) = ClassifyExtRisk(e); e.Risk = risk; e.RiskReason = why; }
+                return r;
+            });
+        }
+        catch (Exception ex) { Log("Could not read browser extensions: " + ex.Message); result = new(new(), new()); }
+        foreach (var e in result.Extensions) AllExtensions.Add(e);
+        ExtBrowsersDetected = result.BrowsersDetected.Count;
+        ExtBrowsersList = result.BrowsersDetected.Count == 0 ? "None detected"
+            : string.Join(", ", result.BrowsersDetected.OrderBy(b => b));
+        RaiseExtCounts();
+        ExtSummary = $"{ExtTotal} extension(s) in {ExtBrowsersDetected} browser(s) - {ExtSuspicious} suspicious, {ExtHighRisk} high risk.";
+        ExtLoading = false;
+        sw.Stop();
+        if (record) RecordHistory("Browser Extensions", "Refresh", ExtTotal, ExtSuspicious, $"{ExtSuspicious} suspicious · {ExtHighRisk} high risk", sw.Elapsed.TotalSeconds);
+        CommandManager.InvalidateRequerySuggested();
+    }
+
+    private void RaiseExtCounts()
+    {
+        foreach (var p in new[]
+        {
+            nameof(ExtTotal), nameof(ExtEnabled), nameof(ExtDisabled), nameof(ExtSuspicious), nameof(ExtHighRisk),
+            nameof(ExtBrowsersDetected), nameof(ExtBrowsersList), nameof(ExtAllCount), nameof(ExtChromeCount),
+            nameof(ExtEdgeCount), nameof(ExtFirefoxCount)
+        })
+            OnPropertyChanged(p);
+    }
+
+    private bool ExtensionFilter(object obj)
+    {
+        if (obj is not BrowserExtensionItem e) return false;
+        if (ExtBrowserFilter is { } b && b != "All" && e.BrowserName != b) return false;
+        switch (ExtStatusFilter)
+        {
+            case "Enabled": if (!e.Enabled) return false; break;
+            case "Disabled": if (e.Enabled) return false; break;
+            case "Suspicious": if (e.Risk < ServiceRisk.Medium) return false; break;
+            case "High Risk": if (e.Risk != ServiceRisk.High) return false; break;
+        }
+        var q = ExtSearch.Trim();
+        return q.Length == 0 || Ic(e.Name, q) || Ic(e.Publisher, q) || Ic(e.ExtensionId, q) || Ic(e.PermissionsText, q);
+    }
+
+    /// <summary>
+    /// A name of a known unwanted kind is High. Access to every site together with a powerful API
+    /// is High, either one alone Medium, unless a known-good publisher made the extension.
+    /// </summary>
+    private static (ServiceRisk Risk, string Reason) ClassifyExtRisk(BrowserExtensionItem e)
+    {
+        if (SuspiciousExtNames.Any(n => e.Name.Contains(n, StringComparison.OrdinalIgnoreCase)))
+            return (ServiceRisk.High, "Name matches a known unwanted-extension pattern.");
+        if (!e.ManifestOk)
+            return (ServiceRisk.Medium, "The manifest could not be read.");
+        if (KnownGoodPublishers.Contains(e.Publisher))
+            return (ServiceRisk.Low, "Published by a known vendor.");
+
+        bool allSites = e.RawPermissions.Any(p => p is "<all_urls>" or "*://*/*" or "http://*/*" or "https://*/*");
+        bool powerful = e.RawPermissions.Any(p => p is "nativeMessaging" or "debugger" or "proxy" or "webRequestBlocking"
+            or "management" or "cookies" or "history");
+        if (allSites && powerful)
+            return (ServiceRisk.High, "Can read every site and use a powerful browser API.");
+        if (allSites || powerful)
+            return (ServiceRisk.Medium, allSites ? "Can read and change data on every site." : "Uses a powerful browser API.");
+        return (ServiceRisk.Low, "No broad permissions.");
+    }
+
+    private static string ExtDetailsText(BrowserExtensionItem e) =>
+        $"Name: {e.Name}\nBrowser: {e.BrowserName} (profile {e.Profile})\nPublisher: {e.Publisher}\nID: {e.ExtensionId}\n" +
+        $"Version: {e.Version}\nStatus: {e.StatusDisplay}\nRisk: {e.RiskDisplay} ({e.RiskReason})\n" +
+        $"Installed: {e.InstallDate?.ToString("yyyy-MM-dd HH:mm") ?? "-"}\nPath: {e.Path}\n\nPermissions:\n{e.PermissionsText}";
+
+    private void ViewExtDetails(BrowserExtensionItem? e)
+    {
+        if (e is null) return;
+        MessageBox.Show(ExtDetailsText(e), $"Extension - {e.Name}", MessageBoxButton.OK, MessageBoxImage.Information);
+    }
+
+    private void OpenExtFolder(BrowserExtensionItem? e)
+    {
+        if (e is null) return;
+        // Firefox lists the .xpi file, Chromium the unpacked version folder.
+        var args = File.Exists(e.Path) ? $"/select,\"{e.Path}\"" : $"\"{e.Path}\"";
+        try { Process.Start(new ProcessStartInfo("explorer.exe", args) { UseShellExecute = true }); }
+        catch (Exception ex) { Log("Could not open the extension folder: " + ex.Message); }
+    }
+
+    private void ExportExtInfo(BrowserExtensionItem? e)
+    {
+        if (e is null) return;
+        var dlg = new Microsoft.Win32.SaveFileDialog
+        {
+            Title = "Export extension info",
+            Filter = "Text file (*.txt)|*.txt",
+            FileName = $"extension_{e.ExtensionId}_{DateTime.Now:yyyyMMdd_HHmmss}.txt"
+        };
+        if (dlg.ShowDialog() != true) return;
+        try
+        {
+            File.WriteAllText(dlg.FileName, ExtDetailsText(e));
+            Log($"Exported extension '{e.Name}'.");
+        }
+        catch (Exception ex) { MessageBox.Show("Export failed: " + ex.Message, "Export", MessageBoxButton.OK, MessageBoxImage.Error); }
+    }
+
+    private void TrustExtension(BrowserExtensionItem? e, bool toWhitelist)
+    {
+        if (e is null) return;
+        // Trust lists key off a file hash: the .xpi for Firefox, the manifest for Chromium.
+        var file = File.Exists(e.Path) ? e.Path : Path.Combine(e.Path, "manifest.json");
+        string sha;
+        try { sha = File.Exists(file) ? _hash.ComputeSha256Async(file).GetAwaiter().GetResult() ?? "" : ""; }
+        catch { sha = ""; }
+        if (string.IsNullOrEmpty(sha))
+        {
+            MessageBox.Show("The extension's files could not be read, so it cannot be added by hash.",
+                toWhitelist ? "Add to Whitelist" : "Add to Blocklist", MessageBoxButton.OK, MessageBoxImage.Information);
+            return;
+        }
+        var rec = new ProcessRecord { Name = e.Name, Path = file, Sha256 = sha, Publisher = e.Publisher };
+        if (toWhitelist) AddToWhitelist(rec); else AddToBlocklist(rec);
+    }
+
+    private void OpenBrowserExtensionsPage(BrowserExtensionItem? e)
+    {
+        if (e is null) return;
+        var (exe, url) = e.Browser switch
+        {
+            BrowserKind.Chrome => ("chrome", "chrome://extensions/?id=" + e.ExtensionId),
+            BrowserKind.Edge => ("msedge", "edge://extensions/?id=" + e.ExtensionId),
+            _ => ("firefox", "about:addons"),
+        };
+        try { Process.Start(new ProcessStartInfo(exe, url) { UseShellExecute = true }); }
+        catch (Exception ex) { Log($"Could not open {e.BrowserName}: " + ex.Message); }
+    }
 }

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using System.ComponentModel;
 using System.Windows;
 using System.Windows.Data;
 using System.Windows.Input;
@@ -544,6 +545,94 @@ namespace SysSignInspectorPro.ViewModels
                 FwLog_Add($"Exported {FirewallRules.Count} firewall rules to {dlg.FileName}.");
             }
             catch (Exception ex) { FwLog_Add("Export failed: " + ex.Message); }
+        }
+
+        // ---------------------------------------------------------
+        // Section state
+        // ---------------------------------------------------------
+        public ICollectionView FirewallRulesView { get; private set; } = null!;
+
+        public FirewallRuleItem? SelectedFirewallRule
+        {
+            get => _selectedFirewallRule;
+            set { if (Set(ref _selectedFirewallRule, value)) OnPropertyChanged(nameof(HasFirewallSelection)); }
+        }
+
+        public bool HasFirewallSelection => SelectedFirewallRule != null;
+
+        // The filter reads the tab, the four filters and the search, so each change re-runs it.
+        public string FwTab { get => _fwTab; set { if (Set(ref _fwTab, value)) FirewallRulesView?.Refresh(); } }
+        public string FwDirectionFilter { get => _fwDirectionFilter; set { if (Set(ref _fwDirectionFilter, value)) FirewallRulesView?.Refresh(); } }
+        public string FwActionFilter { get => _fwActionFilter; set { if (Set(ref _fwActionFilter, value)) FirewallRulesView?.Refresh(); } }
+        public string FwProfileFilter { get => _fwProfileFilter; set { if (Set(ref _fwProfileFilter, value)) FirewallRulesView?.Refresh(); } }
+        public string FwRiskFilter { get => _fwRiskFilter; set { if (Set(ref _fwRiskFilter, value)) FirewallRulesView?.Refresh(); } }
+        public string FwSearch { get => _fwSearch; set { if (Set(ref _fwSearch, value)) FirewallRulesView?.Refresh(); } }
+
+        public bool FwLoading { get => _fwLoading; set => Set(ref _fwLoading, value); }
+        public bool FwOn { get => _fwOn; set => Set(ref _fwOn, value); }
+        public bool FwStatsByType { get => _fwStatsByType; set => Set(ref _fwStatsByType, value); }
+        public string FwActiveProfiles { get => _fwActiveProfiles; set => Set(ref _fwActiveProfiles, value); }
+        public string FwSummary { get => _fwSummary; set => Set(ref _fwSummary, value); }
+
+        public int FwTotalRules => FirewallRules.Count;
+        public int FwInboundCount => FirewallRules.Count(r => r.IsInbound);
+        public int FwOutboundCount => FirewallRules.Count(r => !r.IsInbound);
+        public int FwInboundAllow => FirewallRules.Count(r => r.IsInbound && !r.IsBlock);
+        public int FwInboundBlock => FirewallRules.Count(r => r.IsInbound && r.IsBlock);
+        public int FwOutboundAllow => FirewallRules.Count(r => !r.IsInbound && !r.IsBlock);
+        public int FwOutboundBlock => FirewallRules.Count(r => !r.IsInbound && r.IsBlock);
+        public int FwBlockedRulesCount => FirewallRules.Count(r => r.IsBlock);
+        public int FwBlockedIpCount => FirewallRules.Count(r => r.IsBlock && r.HasSpecificRemoteIp);
+        public int FwAllowedAppCount => FirewallRules.Count(r => !r.IsBlock && r.HasProgram);
+        public int FwAllowNoProgramCount => FirewallRules.Count(r => !r.IsBlock && !r.HasProgram);
+        public int FwSuspiciousCount => FirewallRules.Count(r => r.Risk == FirewallRisk.High);
+        public int FwBlockedPlusAllowedApps => FwBlockedRulesCount + FwAllowedAppCount;
+        public int FilteredFwCount => FirewallRulesView?.Cast<object>().Count() ?? 0;
+        public string FwResultText => $"Showing {FilteredFwCount} of {FwTotalRules} rules";
+
+        public ICommand RefreshFirewallCommand { get; private set; } = null!;
+        public ICommand ToggleFirewallCommand { get; private set; } = null!;
+        public ICommand SelectFwTabCommand { get; private set; } = null!;
+        public ICommand FilterFwCardCommand { get; private set; } = null!;
+        public ICommand CheckFwVirusTotalCommand { get; private set; } = null!;
+        public ICommand ToggleFwStatsCommand { get; private set; } = null!;
+        public ICommand FwBlockIpCommand { get; private set; } = null!;
+        public ICommand AllowIpCommand { get; private set; } = null!;
+        public ICommand FwBlockNetworkCommand { get; private set; } = null!;
+        public ICommand AllowNetworkCommand { get; private set; } = null!;
+        public ICommand DisableRuleCommand { get; private set; } = null!;
+        public ICommand DeleteRuleCommand { get; private set; } = null!;
+        public ICommand BackupRulesCommand { get; private set; } = null!;
+        public ICommand ExportSelectedFwCommand { get; private set; } = null!;
+        public ICommand ExportFirewallRulesCommand { get; private set; } = null!;
+        public ICommand OpenWindowsFirewallCommand { get; private set; } = null!;
+        public ICommand ClearFwLogCommand { get; private set; } = null!;
+
+        /// <summary>Signature checks started for firewall rule programs (attempts, incremented by the workers).</summary>
+        private int _firewallSignatureChecks;
+
+        /// <summary>
+        /// Verifies a rule's program the way connections are verified (embedded signature, then the
+        /// catalogs). Runs on the parallel workers, so it only sets the rule's own properties and
+        /// always leaves a final status.
+        /// </summary>
+        private static class SigninspectorPerformanceAccessor
+        {
+            private static readonly SignatureService Signatures = new();
+
+            public static void Apply(FirewallRuleItem r)
+            {
+                try
+                {
+                    var sig = Signatures.VerifyIncludingCatalog(r.Program);
+                    r.Publisher = sig.Publisher;
+                    r.Signature = sig.Status;
+                }
+                catch
+                {
+                    r.Signature = SignatureStatus.Error;
+                }
+            }
         }
     }
 }
