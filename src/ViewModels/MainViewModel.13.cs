@@ -140,11 +140,4 @@ public sealed partial class MainViewModel : ObservableObject
     {
         CopyToClipboard((p as StartupFolderItem ?? SelectedStartupFolderItem)?.Sha256, "hash");
     }
-
-    /// <summary>
-    /// One progress snapshot; NewRows and Logs hold only what was added since the previous update.
-    /// </summary>
-    private sealed record ScanUpdate(
-        int Processed, int Total, int Checked, int Malicious, int Software, int NotFound,
-        string Current, List<HashReputationResult> NewRows, List<string> Logs);
 }
