@@ -93,10 +93,11 @@ public sealed class BrowserExtensionsService
         try
         {
             // Version folders without a manifest.json are skipped, and a null return makes the
-            // caller skip the extension.
+            // caller skip the extension. Folder names ("1.12.0_0") compare as versions, so 1.12
+            // beats 1.9.
             return Directory.GetDirectories(extDir)
                 .Where(d => File.Exists(Path.Combine(d, "manifest.json")))
-                .OrderByDescending(d => Path.GetFileName(d), StringComparer.OrdinalIgnoreCase).FirstOrDefault();
+                .OrderByDescending(d => Version.TryParse(Path.GetFileName(d).Split('_')[0], out var v) ? v : new Version()).FirstOrDefault();
         }
         catch { return null; }
     }

@@ -23,13 +23,13 @@ public class BrowserExtensionsTests
         var chrome = Path.Combine(local, @"Google\Chrome\User Data");
         var ext = Path.Combine(chrome, "Default", "Extensions");
 
-        var tabs = Path.Combine(ext, "tabhelper", "1.2.0_0");
+        var tabs = Path.Combine(ext, "tabhelper", "1.12.0_0");
         Write(Path.Combine(tabs, "manifest.json"),
             """{"name":"__MSG_appName__","default_locale":"en","version":"1.2.0","author":"Acme",""" +
             """ "permissions":["tabs","storage"],"host_permissions":["<all_urls>"],"optional_permissions":["tabs"]}""");
         Write(Path.Combine(tabs, "_locales", "en", "messages.json"), """{"APPNAME":{"message":"Tab Helper"}}""");
-        Write(Path.Combine(ext, "tabhelper", "1.1.0_0", "manifest.json"), """{"name":"Old","version":"1.1.0"}""");
-        Directory.CreateDirectory(Path.Combine(ext, "tabhelper", "1.3.0_0")); // update in progress, no manifest
+        Write(Path.Combine(ext, "tabhelper", "1.9.0_0", "manifest.json"), """{"name":"Old","version":"1.9.0"}""");
+        Directory.CreateDirectory(Path.Combine(ext, "tabhelper", "1.13.0_0")); // update in progress, no manifest
         Write(Path.Combine(ext, "Temp", "x", "manifest.json"), "{}");
         Write(Path.Combine(ext, "broken", "1.0", "manifest.json"), "{ not json");
         // Preferences is read after Secure Preferences and wins.
