@@ -75,16 +75,16 @@ public sealed class AppLockerService
     public (bool ok, string message) AddDenyHashRule(string path, string ruleName)
     {
         if (!File.Exists(path)) return (false, "File not found.");
-        var (ok, output) = RunPowerShell(AddScript
-            .Replace("__PATH__", EscapeSingleQuotes(path))
-            .Replace("__NAME__", EscapeSingleQuotes(ruleName)));
+        var (ok, output) = WdacService.RunPowerShell(AddScript
+            .Replace("__PATH__", WdacService.EscapeSingleQuotes(path))
+            .Replace("__NAME__", WdacService.EscapeSingleQuotes(ruleName)));
         return ok && output.Contains("APPLOCKER_OK") ? (true, "AppLocker deny rule created.") : (false, output);
     }
 
     /// <summary>Set-AppLockerPolicy -Merge cannot delete, so the local policy is rewritten without the rule.</summary>
     public (bool, string) RemoveRule(string ruleName)
     {
-        var (ok, output) = RunPowerShell(RemoveScript.Replace("__NAME__", EscapeSingleQuotes(ruleName)));
+        var (ok, output) = WdacService.RunPowerShell(RemoveScript.Replace("__NAME__", WdacService.EscapeSingleQuotes(ruleName)));
         if (!ok || !output.Contains("REMOVED=")) return (false, output);
         return output.Contains("REMOVED=0")
             ? (true, "No AppLocker rule with that name was found.")
@@ -149,35 +149,4 @@ if ($removed -gt 0) {
     try { Set-AppLockerPolicy -XmlPolicy $file } finally { Remove-Item -LiteralPath $file -ErrorAction SilentlyContinue }
 }
 Write-Output ('REMOVED=' + $removed)";
-
-    private static string EscapeSingleQuotes(string value) => value.Replace("'", "''");
-
-    private static (bool ok, string output) RunPowerShell(string script)
-    {
-        string file = Path.Combine(Path.GetTempPath(), $"syssign_applocker_{Guid.NewGuid():N}.ps1");
-        try
-        {
-            // Same way WdacService runs its scripts: a temp .ps1 run with -File, so the multi-line
-            // script needs no command-line quoting.
-            File.WriteAllText(file, script);
-            var psi = new ProcessStartInfo("powershell.exe",
-                $"-NoProfile -NonInteractive -ExecutionPolicy Bypass -File \"{file}\"")
-            {
-                UseShellExecute = false,
-                CreateNoWindow = true,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-            };
-            using var p = Process.Start(psi);
-            if (p == null) return (false, "Could not start PowerShell.");
-            string stdout = p.StandardOutput.ReadToEnd();
-            string stderr = p.StandardError.ReadToEnd();
-            p.WaitForExit(120000);
-            return p.ExitCode == 0
-                ? (true, stdout.Trim())
-                : (false, string.IsNullOrWhiteSpace(stderr) ? stdout.Trim() : stderr.Trim());
-        }
-        catch (Exception ex) { return (false, ex.Message); }
-        finally { try { if (File.Exists(file)) File.Delete(file); } catch { } }
-    }
 }

@@ -247,7 +247,7 @@ public sealed class ScheduledTasksService
         return i >= 0 ? s[(i + 1)..] : s;
     }
 
-    private static string ReadPublisher(string? path)
+    internal static string ReadPublisher(string? path)
     {
         try
         {

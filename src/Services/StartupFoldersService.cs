@@ -93,7 +93,7 @@ public sealed class StartupFoldersService
         }
 
         item.TargetExists = item.TargetPath != null && File.Exists(item.TargetPath);
-        item.Publisher = ReadPublisher(item.TargetExists ? item.TargetPath : null);
+        item.Publisher = ScheduledTasksService.ReadPublisher(item.TargetExists ? item.TargetPath : null);
         item.UsesHiddenInterpreter = UsesHiddenInterpreter(item.TargetPath, item.Arguments);
         return item;
     }
@@ -180,19 +180,5 @@ public sealed class StartupFoldersService
         for (int n = 2; File.Exists(dest) || Directory.Exists(dest); n++)
             dest = Path.Combine(dir, $"{stem} ({n}){ext}");
         return dest;
-    }
-
-    internal static string ReadPublisher(string? path)
-    {
-        try
-        {
-            if (!string.IsNullOrEmpty(path) && File.Exists(path))
-            {
-                var v = FileVersionInfo.GetVersionInfo(path).CompanyName;
-                if (!string.IsNullOrWhiteSpace(v)) return v.Trim();
-            }
-        }
-        catch { }
-        return "Unknown";
     }
 }

@@ -121,7 +121,7 @@ public sealed class StartupItemsService
                     Name = name,
                     Command = command,
                     ExePath = exe,
-                    Publisher = StartupFoldersService.ReadPublisher(exe),
+                    Publisher = ScheduledTasksService.ReadPublisher(exe),
                     Source = source,
                     Enabled = IsApprovedEnabled(approved.GetValueOrDefault(name)),
                 });
@@ -157,7 +157,7 @@ public sealed class StartupItemsService
                     Name = name,
                     Command = command,
                     ExePath = exe,
-                    Publisher = StartupFoldersService.ReadPublisher(exe),
+                    Publisher = ScheduledTasksService.ReadPublisher(exe),
                     Source = source,
                     Enabled = IsApprovedEnabled(approved.GetValueOrDefault(name)),
                 });

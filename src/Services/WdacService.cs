@@ -213,9 +213,9 @@ Write-Output 'WDAC_REMOVED'";
         return "";
     }
 
-    private static string EscapeSingleQuotes(string value) => value.Replace("'", "''");
+    internal static string EscapeSingleQuotes(string value) => value.Replace("'", "''");
 
-    private static (bool ok, string output) RunPowerShell(string script)
+    internal static (bool ok, string output) RunPowerShell(string script)
     {
         string file = Path.Combine(Path.GetTempPath(), $"syssign_wdac_{Guid.NewGuid():N}.ps1");
         try
