@@ -35,6 +35,7 @@ public partial class App : Application
 
         _ = Task.Run(ListenForShowRequests);
         base.OnStartup(e);
+        new Views.MainWindow().Show();
     }
 
     protected override void OnExit(ExitEventArgs e)
