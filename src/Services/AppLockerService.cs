@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO;
 using System.Management;
 using System.Security.AccessControl;
@@ -131,6 +130,19 @@ foreach ($r in @($x.SelectNodes('//FileHashRule'))) {
     $r.SetAttribute('Action', 'Deny')
     $r.SetAttribute('Name', '__NAME__')
     $r.SetAttribute('Description', 'Created by SysSign Inspector Pro')
+}
+# Once the Exe collection holds any rule, AppLocker blocks every program no rule allows; with no
+# Allow rule in the local policy, an allow-all path rule keeps the deny from blocking the machine.
+$local = [xml](Get-AppLockerPolicy -Local -Xml)
+if (@($local.SelectNodes(""//RuleCollection[@Type='Exe']/*[@Action='Allow']"")).Count -eq 0) {
+    $allow = $x.CreateElement('FilePathRule')
+    $allow.SetAttribute('Id', [guid]::NewGuid().ToString())
+    $allow.SetAttribute('Name', 'SysSign Inspector Pro - allow other programs')
+    $allow.SetAttribute('Description', 'Created by SysSign Inspector Pro')
+    $allow.SetAttribute('UserOrGroupSid', 'S-1-1-0')
+    $allow.SetAttribute('Action', 'Allow')
+    $allow.InnerXml = '<Conditions><FilePathCondition Path=""*"" /></Conditions>'
+    $x.SelectSingleNode(""//RuleCollection[@Type='Exe']"").AppendChild($allow) | Out-Null
 }
 $file = Join-Path $env:TEMP ('syssign_applocker_' + [guid]::NewGuid().ToString('N') + '.xml')
 $x.Save($file)

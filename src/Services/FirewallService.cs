@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Management;
 using System.Net;
 using System.Net.Sockets;
@@ -302,27 +301,5 @@ public sealed class FirewallService
             && int.TryParse(parts[1], out int prefix) && prefix <= (v6 ? 128 : 32);
     }
 
-    private static (bool ok, string message) RunNetsh(string arguments)
-    {
-        try
-        {
-            var psi = new ProcessStartInfo("netsh.exe", arguments)
-            {
-                UseShellExecute = false,
-                CreateNoWindow = true,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-            };
-            using var p = Process.Start(psi);
-            if (p == null) return (false, "Could not start netsh.");
-            string stdout = p.StandardOutput.ReadToEnd();
-            string stderr = p.StandardError.ReadToEnd();
-            p.WaitForExit(60000);
-            // netsh prints its errors ("No rules match...", "The requested operation requires
-            // elevation") on stdout, so stdout is the message either way unless it is empty.
-            string text = string.IsNullOrWhiteSpace(stdout) ? stderr.Trim() : stdout.Trim();
-            return p.ExitCode == 0 ? (true, text.Length == 0 ? "Ok." : text) : (false, text.Length == 0 ? $"netsh exited with code {p.ExitCode}." : text);
-        }
-        catch (Exception ex) { return (false, ex.Message); }
-    }
+    private static (bool ok, string message) RunNetsh(string arguments) => WdacService.RunTool("netsh.exe", arguments);
 }

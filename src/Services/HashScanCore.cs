@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.IO;
-using System.Security.Cryptography;
 using SysSignInspectorPro.Models;
 
 namespace SysSignInspectorPro.Services;
@@ -45,6 +44,8 @@ public static class HashScanCore
 
     private const int ReportEveryMs = 200;
 
+    private static readonly HashService Hasher = new();
+
     /// <summary>
     /// Cancellation throws OperationCanceledException after a last progress report, so the caller
     /// shows the counts reached; a file that cannot be read is skipped and counted.
@@ -78,11 +79,15 @@ public static class HashScanCore
             processed++;
             current = Path.GetFileName(path);
 
-            string? sha = HashFile(path, out var error);
+            string? sha;
+            // A cancelled hash ends the loop like a cancel between files, so the last report
+            // still goes out.
+            try { sha = Hasher.ComputeSha256Async(path, token).GetAwaiter().GetResult(); }
+            catch (OperationCanceledException) { break; }
             if (sha == null)
             {
                 unreadable++;
-                logs.Add($"Could not read {path}: {error}");
+                logs.Add($"Could not read {path}.");
             }
             else
             {
@@ -126,22 +131,4 @@ public static class HashScanCore
 
     internal static bool IsSecurityProductFile(string path) =>
         SecurityProductFolders.Any(f => path.Contains(f, StringComparison.OrdinalIgnoreCase));
-
-    private static string? HashFile(string path, out string error)
-    {
-        error = "";
-        try
-        {
-            // Running executables are open by their process; sharing read/write/delete lets
-            // them be read anyway.
-            using var fs = new FileStream(path, FileMode.Open, FileAccess.Read,
-                FileShare.ReadWrite | FileShare.Delete, 1 << 16);
-            return Convert.ToHexStringLower(SHA256.HashData(fs));
-        }
-        catch (Exception ex)
-        {
-            error = ex.Message;
-            return null;
-        }
-    }
 }

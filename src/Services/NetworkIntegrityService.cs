@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO;
 using System.Management;
 using System.Net;
@@ -148,28 +147,8 @@ public sealed class NetworkIntegrityService
 
     public (bool ok, string message) FlushDnsCache()
     {
-        try
-        {
-            var psi = new ProcessStartInfo("ipconfig.exe", "/flushdns")
-            {
-                UseShellExecute = false,
-                CreateNoWindow = true,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-            };
-            using var p = Process.Start(psi);
-            if (p == null) return (false, "Could not start ipconfig.");
-            string stdout = p.StandardOutput.ReadToEnd();
-            string stderr = p.StandardError.ReadToEnd();
-            p.WaitForExit(30000);
-            return p.ExitCode == 0
-                ? (true, "The DNS resolver cache was flushed.")
-                : (false, (string.IsNullOrWhiteSpace(stderr) ? stdout : stderr).Trim());
-        }
-        catch (Exception ex)
-        {
-            return (false, ex.Message);
-        }
+        var (ok, output) = WdacService.RunTool("ipconfig.exe", "/flushdns");
+        return ok ? (true, "The DNS resolver cache was flushed.") : (false, output);
     }
 
     /// <summary>

@@ -28,7 +28,7 @@ public sealed class NetworkMonitorService
     private static extern uint GetExtendedUdpTable(IntPtr pUdpTable, ref int pdwSize, bool bOrder,
         int ulAf, int tableClass, uint reserved);
 
-    private long _lastSent, _lastReceived;
+    private Dictionary<string, (long Sent, long Received)> _lastByAdapter = new();
     private readonly Stopwatch _sinceLast = new();
 
     public List<NetworkConnection> GetConnections()
@@ -63,7 +63,8 @@ public sealed class NetworkMonitorService
     /// </summary>
     public (double UpBytesPerSec, double DownBytesPerSec) SampleThroughput()
     {
-        long sent = 0, received = 0;
+        long up = 0, down = 0;
+        var current = new Dictionary<string, (long Sent, long Received)>();
         foreach (var nic in NetworkInterface.GetAllNetworkInterfaces())
         {
             if (nic.OperationalStatus != OperationalStatus.Up ||
@@ -72,21 +73,24 @@ public sealed class NetworkMonitorService
             {
                 // GetIPStatistics covers IPv4 and IPv6 together.
                 var s = nic.GetIPStatistics();
-                sent += s.BytesSent;
-                received += s.BytesReceived;
+                current[nic.Id] = (s.BytesSent, s.BytesReceived);
+                // Deltas are taken per adapter, and only for adapters in the previous sample, so
+                // one that comes back up does not add its lifetime counters in a single tick.
+                if (_lastByAdapter.TryGetValue(nic.Id, out var prev))
+                {
+                    up += Math.Max(0, s.BytesSent - prev.Sent);
+                    down += Math.Max(0, s.BytesReceived - prev.Received);
+                }
             }
             catch { }
         }
 
         bool first = !_sinceLast.IsRunning;
         double seconds = _sinceLast.Elapsed.TotalSeconds;
-        var (up, down) = (sent - _lastSent, received - _lastReceived);
-        _lastSent = sent; _lastReceived = received;
+        _lastByAdapter = current;
         _sinceLast.Restart();
-        // An adapter going down drops its counters from the total, which would read as a
-        // negative rate.
         if (first || seconds <= 0) return (0, 0);
-        return (Math.Max(0, up) / seconds, Math.Max(0, down) / seconds);
+        return (up / seconds, down / seconds);
     }
 
     private static void ReadTcp(int af, List<NetworkConnection> rows)
@@ -170,7 +174,7 @@ public sealed class NetworkMonitorService
     /// The table grows between the size query and the read when sockets open meanwhile, so the
     /// call is retried with the size the failed call reports. The caller frees the buffer.
     /// </summary>
-    private static IntPtr ReadTable(int af, bool isTcp)
+    internal static IntPtr ReadTable(int af, bool isTcp)
     {
         int size = 0;
         for (int attempt = 0; attempt < 5; attempt++)
@@ -217,7 +221,7 @@ public sealed class NetworkMonitorService
         _ => "UNKNOWN"
     };
 
-    private static (string Name, string? Path) Owner(int pid)
+    internal static (string Name, string? Path) Owner(int pid)
     {
         // PID 0 and 4 cannot be opened; name them as Task Manager does.
         if (pid == 0) return ("System Idle Process", null);

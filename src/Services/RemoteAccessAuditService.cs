@@ -75,7 +75,7 @@ public sealed class RemoteAccessAuditService
 
     public (bool ok, string message) DisableUser(string user)
     {
-        var (ok, output) = RunNet("user", user, "/active:no");
+        var (ok, output) = WdacService.RunTool("net.exe", $"user \"{user}\" /active:no");
         return ok ? (true, $"The account '{user}' was disabled.") : (false, output);
     }
 
@@ -87,7 +87,7 @@ public sealed class RemoteAccessAuditService
             // looked up from its well-known SID.
             var account = new SecurityIdentifier(AdministratorsSid).Translate(typeof(NTAccount)).Value;
             var group = account[(account.LastIndexOf('\\') + 1)..];
-            var (ok, output) = RunNet("localgroup", group, user, "/delete");
+            var (ok, output) = WdacService.RunTool("net.exe", $"localgroup \"{group}\" \"{user}\" /delete");
             return ok ? (true, $"'{user}' was removed from {group}.") : (false, output);
         }
         catch (Exception ex) { return (false, ex.Message); }
@@ -99,21 +99,12 @@ public sealed class RemoteAccessAuditService
     /// </summary>
     public static bool IsPublicIp(string ip)
     {
-        if (string.IsNullOrWhiteSpace(ip) || ip.Trim() == "-" || !IPAddress.TryParse(ip.Trim(), out var a)) return false;
+        if (string.IsNullOrWhiteSpace(ip) || !IPAddress.TryParse(ip.Trim(), out var a)) return false;
         if (a.IsIPv4MappedToIPv6) a = a.MapToIPv4();
-        if (IPAddress.IsLoopback(a) || a.Equals(IPAddress.Any) || a.Equals(IPAddress.IPv6Any)) return false;
-        if (a.AddressFamily == AddressFamily.InterNetwork)
-        {
-            var b = a.GetAddressBytes();
-            return !(b[0] == 10
-                     || (b[0] == 172 && b[1] >= 16 && b[1] <= 31)
-                     || (b[0] == 192 && b[1] == 168)
-                     || (b[0] == 169 && b[1] == 254)
-                     || b[0] >= 224);
-        }
-        var v6 = a.GetAddressBytes();
-        // fe80::/10 link-local, fc00::/7 unique-local (the private range), ff00::/8 multicast.
-        return !((v6[0] == 0xfe && (v6[1] & 0xc0) == 0x80) || (v6[0] & 0xfe) == 0xfc || v6[0] == 0xff);
+        if (a.Equals(IPAddress.Any) || a.Equals(IPAddress.IPv6Any) || NetworkIntegrityService.IsPrivateIp(ip)) return false;
+        // Multicast: 224.0.0.0 and up for IPv4, ff00::/8 for IPv6.
+        var b = a.GetAddressBytes();
+        return a.AddressFamily == AddressFamily.InterNetwork ? b[0] < 224 : b[0] != 0xff;
     }
 
     /// <summary>
@@ -248,7 +239,7 @@ public sealed class RemoteAccessAuditService
             {
                 string group = g["Name"]?.ToString() ?? "", domain = g["Domain"]?.ToString() ?? "";
                 using var members = new ManagementObjectSearcher(
-                    $"ASSOCIATORS OF {{Win32_Group.Domain='{Escape(domain)}',Name='{Escape(group)}'}} " +
+                    $"ASSOCIATORS OF {{Win32_Group.Domain='{WindowsServicesService.Escape(domain)}',Name='{WindowsServicesService.Escape(group)}'}} " +
                     "WHERE AssocClass=Win32_GroupUser Role=GroupComponent");
                 foreach (ManagementObject m in members.Get())
                 {
@@ -271,8 +262,6 @@ public sealed class RemoteAccessAuditService
             }
         }
     }
-
-    private static string Escape(string s) => s.Replace("\\", "\\\\").Replace("'", "\\'");
 
     private static void AddSecurityEvents(List<RemoteAccessAuditItem> items)
     {
@@ -407,7 +396,7 @@ public sealed class RemoteAccessAuditService
                     var row = Row(tool);
                     bool running = string.Equals(m["State"]?.ToString(), "Running", StringComparison.OrdinalIgnoreCase);
                     row.ServiceName ??= name;
-                    row.FilePath ??= StartupItemsService.ExtractExePath(m["PathName"]?.ToString() ?? "");
+                    row.FilePath ??= WindowsServicesService.ExtractExePath(m["PathName"]?.ToString() ?? "");
                     if (running) row.Status = "Active";
                     row.Details += $"Service '{m["DisplayName"]}' ({name}) is {m["State"]}. ";
                 }
@@ -437,30 +426,5 @@ public sealed class RemoteAccessAuditService
             row.Details = row.Details.Trim();
             items.Add(row);
         }
-    }
-
-    private static (bool ok, string output) RunNet(params string[] args)
-    {
-        try
-        {
-            var psi = new ProcessStartInfo("net.exe")
-            {
-                UseShellExecute = false,
-                CreateNoWindow = true,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-            };
-            // ArgumentList quotes each part, so a user name with spaces stays one argument.
-            foreach (var a in args) psi.ArgumentList.Add(a);
-            using var p = Process.Start(psi);
-            if (p == null) return (false, "Could not start net.exe.");
-            string stdout = p.StandardOutput.ReadToEnd();
-            string stderr = p.StandardError.ReadToEnd();
-            p.WaitForExit(30000);
-            return p.ExitCode == 0
-                ? (true, stdout.Trim())
-                : (false, string.IsNullOrWhiteSpace(stderr) ? stdout.Trim() : stderr.Trim());
-        }
-        catch (Exception ex) { return (false, ex.Message); }
     }
 }

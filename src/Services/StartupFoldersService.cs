@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
 using SysSignInspectorPro.Models;
@@ -87,9 +86,14 @@ public sealed class StartupFoldersService
         }
         else if (type == "URL")
         {
-            // An Internet shortcut is an INI file; its URL= line is what runs at logon.
-            var url = File.ReadLines(file).FirstOrDefault(l => l.StartsWith("URL=", StringComparison.OrdinalIgnoreCase));
-            if (url != null) item.Target = url[4..].Trim();
+            // An Internet shortcut is an INI file; its URL= line is what runs at logon. An
+            // unreadable file keeps its row, with the file itself as the target.
+            try
+            {
+                var url = File.ReadLines(file).FirstOrDefault(l => l.StartsWith("URL=", StringComparison.OrdinalIgnoreCase));
+                if (url != null) item.Target = url[4..].Trim();
+            }
+            catch { }
         }
 
         item.TargetExists = item.TargetPath != null && File.Exists(item.TargetPath);

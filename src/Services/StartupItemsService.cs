@@ -85,24 +85,6 @@ public sealed class StartupItemsService
         return data;
     }
 
-    /// <summary>The executable a Run command starts, with environment variables expanded.</summary>
-    internal static string? ExtractExePath(string command)
-    {
-        if (string.IsNullOrWhiteSpace(command)) return null;
-        var s = Environment.ExpandEnvironmentVariables(command.Trim());
-        if (s.StartsWith('"'))
-        {
-            int end = s.IndexOf('"', 1);
-            return (end > 1 ? s[1..end] : s.Trim('"')).Trim();
-        }
-        // Unquoted paths may contain spaces ("C:\Program Files\X\x.exe -min"), so the path runs
-        // through the first ".exe"; without one it ends at the first space.
-        int exe = s.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
-        if (exe > 0) return s[..(exe + 4)];
-        int space = s.IndexOf(' ');
-        return space > 0 ? s[..space] : s;
-    }
-
     private static void ReadRun(RegistryKey root, string path, StartupSource source, List<StartupItem> items)
     {
         try
@@ -115,7 +97,7 @@ public sealed class StartupItemsService
                 // The unnamed default value is not a startup entry.
                 if (string.IsNullOrEmpty(name)) continue;
                 var command = run.GetValue(name)?.ToString() ?? "";
-                var exe = ExtractExePath(command);
+                var exe = WindowsServicesService.ExtractExePath(command);
                 items.Add(new StartupItem
                 {
                     Name = name,

@@ -46,7 +46,7 @@ public sealed class TrustListService
     /// A missing, unreadable or malformed file yields an empty list, never an exception; callers
     /// cannot tell "no entries" from "corrupt file".
     /// </summary>
-    private static List<T> LoadFile<T>(string path)
+    internal static List<T> LoadFile<T>(string path)
     {
         try
         {
@@ -64,7 +64,7 @@ public sealed class TrustListService
     /// Failures are swallowed, so a save that hits a locked or read-only file leaves the old file
     /// and reports nothing.
     /// </summary>
-    private static void SaveFile<T>(string path, IEnumerable<T> entries)
+    internal static void SaveFile<T>(string path, IEnumerable<T> entries)
     {
         try
         {

@@ -223,8 +223,21 @@ Write-Output 'WDAC_REMOVED'";
             // The script goes to a temp file and runs with -File so multi-line text needs no
             // command-line quoting; finally deletes it on every path.
             File.WriteAllText(file, script);
-            var psi = new ProcessStartInfo("powershell.exe",
-                $"-NoProfile -NonInteractive -ExecutionPolicy Bypass -File \"{file}\"")
+            return RunTool("powershell.exe", $"-NoProfile -NonInteractive -ExecutionPolicy Bypass -File \"{file}\"", 120000);
+        }
+        catch (Exception ex) { return (false, ex.Message); }
+        finally { try { if (File.Exists(file)) File.Delete(file); } catch { } }
+    }
+
+    /// <summary>
+    /// Runs a command-line tool hidden and returns its output; the services that drive netsh,
+    /// net and ipconfig use it too.
+    /// </summary>
+    internal static (bool ok, string output) RunTool(string exe, string arguments, int timeoutMs = 60000)
+    {
+        try
+        {
+            var psi = new ProcessStartInfo(exe, arguments)
             {
                 UseShellExecute = false,
                 CreateNoWindow = true,
@@ -232,19 +245,18 @@ Write-Output 'WDAC_REMOVED'";
                 RedirectStandardError = true,
             };
             using var p = Process.Start(psi);
-            if (p == null) return (false, "Could not start PowerShell.");
-            // Both streams are read to the end before waiting, so the call blocks until PowerShell
-            // closes its streams; a hang there is not bounded by the 120-second wait.
+            if (p == null) return (false, $"Could not start {exe}.");
+            // Both streams are read to the end before waiting, so the call blocks until the tool
+            // closes its streams; a hang there is not bounded by the wait.
             string stdout = p.StandardOutput.ReadToEnd();
             string stderr = p.StandardError.ReadToEnd();
-            p.WaitForExit(120000);
+            p.WaitForExit(timeoutMs);
             // On failure stderr is preferred because it carries the terminating error; stdout is
-            // the fallback when stderr is empty.
+            // the fallback when stderr is empty (netsh and net print their errors there).
             return p.ExitCode == 0
                 ? (true, stdout.Trim())
                 : (false, string.IsNullOrWhiteSpace(stderr) ? stdout.Trim() : stderr.Trim());
         }
         catch (Exception ex) { return (false, ex.Message); }
-        finally { try { if (File.Exists(file)) File.Delete(file); } catch { } }
     }
 }

@@ -188,13 +188,13 @@ public sealed class WindowsServicesService
     /// <summary>
     /// Backslash is escaped first so the backslashes added for quotes are not doubled again.
     /// </summary>
-    private static string Escape(string name) => name.Replace("\\", "\\\\").Replace("'", "\\'");
+    internal static string Escape(string name) => name.Replace("\\", "\\\\").Replace("'", "\\'");
 
     /// <summary>
     /// Pulls the executable path out of a service's PathName command line, handling
     /// quoted paths and trailing arguments.
     /// </summary>
-    private static string? ExtractExePath(string pathName)
+    internal static string? ExtractExePath(string pathName)
     {
         if (string.IsNullOrWhiteSpace(pathName)) return null;
         try

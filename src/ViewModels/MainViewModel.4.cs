@@ -623,7 +623,7 @@ public sealed partial class MainViewModel
         // Trust lists key off a file hash: the .xpi for Firefox, the manifest for Chromium.
         var file = File.Exists(e.Path) ? e.Path : Path.Combine(e.Path, "manifest.json");
         string sha;
-        try { sha = File.Exists(file) ? _hash.ComputeSha256Async(file).GetAwaiter().GetResult() ?? "" : ""; }
+        try { sha = _hash.ComputeSha256Async(file).GetAwaiter().GetResult() ?? ""; }
         catch { sha = ""; }
         if (string.IsNullOrEmpty(sha))
         {

@@ -142,4 +142,22 @@ public class NetworkTests
         // The 8-day-old bucket was pruned on save, so even a window reaching back 12 days omits it.
         Assert.Equal((177L, 1770L), loaded.Get(key, NetworkUsageTracker.Window.Week, now.AddDays(-5)));
     }
+
+    [Fact]
+    public void ConnectionId_IgnoresTheTcpStateButNotTheEndpoints()
+    {
+        var v4 = new byte[24];
+        v4[0] = 5; v4[8] = 1; // ESTABLISHED, local port
+        var v4Closing = (byte[])v4.Clone(); v4Closing[0] = 8; // CLOSE_WAIT
+        var v4Other = (byte[])v4.Clone(); v4Other[16] = 2; // another remote port
+        Assert.Equal(NetworkUsageTracker.ConnectionId(true, v4), NetworkUsageTracker.ConnectionId(true, v4Closing));
+        Assert.NotEqual(NetworkUsageTracker.ConnectionId(true, v4), NetworkUsageTracker.ConnectionId(true, v4Other));
+
+        var v6 = new byte[56];
+        v6[48] = 5; v6[52] = 9; // state, PID
+        var v6Closing = (byte[])v6.Clone(); v6Closing[48] = 8;
+        var v6OtherPid = (byte[])v6.Clone(); v6OtherPid[52] = 10;
+        Assert.Equal(NetworkUsageTracker.ConnectionId(false, v6), NetworkUsageTracker.ConnectionId(false, v6Closing));
+        Assert.NotEqual(NetworkUsageTracker.ConnectionId(false, v6), NetworkUsageTracker.ConnectionId(false, v6OtherPid));
+    }
 }
