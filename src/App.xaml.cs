@@ -23,10 +23,12 @@ public partial class App : Application
 
     protected override void OnStartup(StartupEventArgs e)
     {
-        _instanceMutex = new Mutex(true, MutexName, out bool createdNew);
+        bool createdNew;
+        try { _instanceMutex = new Mutex(true, MutexName, out createdNew); }
+        catch (UnauthorizedAccessException) { createdNew = false; /* an elevated instance holds it */ }
         if (!createdNew)
         {
-            _instanceMutex.Dispose();
+            _instanceMutex?.Dispose();
             _instanceMutex = null;
             SignalFirstInstance();
             Shutdown();
@@ -60,9 +62,9 @@ public partial class App : Application
     {
         try
         {
-            using var client = new NamedPipeClientStream(".", PipeName, PipeDirection.Out);
+            // The connection is the signal: read access is all an elevated instance's pipe grants.
+            using var client = new NamedPipeClientStream(".", PipeName, PipeDirection.In);
             client.Connect(2000);
-            client.WriteByte(1);
         }
         catch
         {
@@ -76,9 +78,8 @@ public partial class App : Application
         {
             try
             {
-                using var server = new NamedPipeServerStream(PipeName, PipeDirection.In, 1);
+                using var server = new NamedPipeServerStream(PipeName, PipeDirection.Out, 1);
                 server.WaitForConnection();
-                server.ReadByte();
                 Dispatcher.BeginInvoke(() => ShowRequested?.Invoke());
             }
             catch (IOException)
