@@ -236,8 +236,9 @@ public sealed class HashReputationService
     /// <summary>
     /// Creates/converts an SQLite database from an NSRL-style SQL dump.
     /// Executes the schema file (if provided) then the data file statement by statement
-    /// (the .sql is raw data sentences like INSERT INTO "METADATA" VALUES(...)). Transaction-control,
-    /// PRAGMA and comment statements are skipped. Reports progress as percent (0-100) + executed count.
+    /// (the .sql is raw data sentences like INSERT INTO "METADATA" VALUES(...)). Leading "--" comment
+    /// lines are removed from each statement; transaction-control, PRAGMA and comment-only statements
+    /// are skipped. Reports progress as percent (0-100) + executed count.
     /// </summary>
     public ImportResult ImportSqlDump(
         string? schemaSqlPath, string dataSqlPath, string destDbPath,
@@ -397,9 +398,16 @@ public sealed class HashReputationService
     private static bool RunStatement(SqliteCommand cmd, string statement, ref long executed, ref long failed)
     {
         string s = statement.Trim();
+        // The split is on ';' only, so "-- comment" lines before a statement are glued to it:
+        // remove them first, so the statement itself still runs.
+        while (s.StartsWith("--"))
+        {
+            int nl = s.IndexOf('\n');
+            s = nl < 0 ? "" : s[(nl + 1)..].TrimStart();
+        }
         if (s.Length == 0) return false;
 
-        // Skip transaction-control, PRAGMA and comment statements
+        // Skip transaction-control and PRAGMA statements (a comment-only one is empty by now)
         string upper = s.TrimStart().ToUpperInvariant();
         // A statement counts as skipped here only by its prefix. Any statement starting with END,
         // such as a table named END..., is dropped as well. Skipped statements count as neither

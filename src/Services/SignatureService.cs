@@ -159,7 +159,7 @@ public sealed class SignatureService
 
         // Codes that indicate "not signed"
         const int TRUST_E_NOSIGNATURE = unchecked((int)0x800B0100);
-        const int TRUST_E_SUBJECT_FORM_UNKNOWN = unchecked((int)0x800B0008);
+        const int TRUST_E_SUBJECT_FORM_UNKNOWN = unchecked((int)0x800B0003);
         const int TRUST_E_PROVIDER_UNKNOWN = unchecked((int)0x800B0001);
 
         // Codes that indicate a bad / untrusted signature
@@ -188,7 +188,7 @@ public sealed class SignatureService
     private static string DescribeResult(int hr)
     {
         const int TRUST_E_NOSIGNATURE = unchecked((int)0x800B0100);
-        const int TRUST_E_SUBJECT_FORM_UNKNOWN = unchecked((int)0x800B0008);
+        const int TRUST_E_SUBJECT_FORM_UNKNOWN = unchecked((int)0x800B0003);
         const int TRUST_E_PROVIDER_UNKNOWN = unchecked((int)0x800B0001);
         const int CRYPT_E_SECURITY_SETTINGS = unchecked((int)0x80092026);
         const int TRUST_E_BAD_DIGEST = unchecked((int)0x80096010);

@@ -290,9 +290,9 @@ public sealed class WmiPersistenceService
     /// <summary>"...CommandLineEventConsumer.Name=..." → "CommandLineEventConsumer".</summary>
     private static string RefClass(string reference)
     {
-        // Needs a ':' before the class, as in a full namespace path; a bare "Class.Name=..."
-        // reference gives an empty string.
-        var m = Regex.Match(reference, @":(\w+)\.", RegexOptions.IgnoreCase);
+        // The class follows the ':' of a full namespace path, or opens a relative
+        // "Class.Name=..." reference.
+        var m = Regex.Match(reference, @"(?:^|:)(\w+)\.", RegexOptions.IgnoreCase);
         return m.Success ? m.Groups[1].Value : "";
     }
 

@@ -179,8 +179,8 @@ public sealed partial class MainViewModel
         // add enumeration mismatches, so the card and the filter can disagree.
         HiddenUnknownCount = Drivers.Count(d => d.Signature is SignatureStatus.Unknown or SignatureStatus.NotFound or SignatureStatus.Error);
         KernelHookAlerts = Drivers.Count(d => d.HookDetectionText.StartsWith("Heuristic", StringComparison.Ordinal));
-        // Counts only Boot start, while the "Boot-start" filter also includes System start.
-        BootStartCount = Drivers.Count(d => d.StartType == DriverStartType.Boot);
+        // Counts Boot and System start, as the "Boot-start" filter does.
+        BootStartCount = Drivers.Count(d => d.StartType is DriverStartType.Boot or DriverStartType.System);
         CriticalRisks = Drivers.Count(d => d.Risk == DriverRiskLevel.Critical);
     }
 

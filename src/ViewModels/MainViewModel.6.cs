@@ -56,6 +56,9 @@ public sealed partial class MainViewModel : ObservableObject
         var progress = new Progress<ScanUpdate>(p =>
         {
             HashesCheckedCount = p.Checked;
+            KnownMaliciousCount = p.Malicious;
+            KnownSoftwareCount = p.Software;
+            NotFoundCount = p.NotFound;
             HashScanIndeterminate = p.Indeterminate;
             HashScanProgress = p.Percent;
             HashScanProgressText = p.StatusText;

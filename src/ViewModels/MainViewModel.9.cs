@@ -245,7 +245,7 @@ public sealed partial class MainViewModel : ObservableObject
     public BlocklistEntry? SelectedBlocklistEntry { get => _selectedBlocklistEntry; set => Set(ref _selectedBlocklistEntry, value); }
 
     public int WhitelistCount => Whitelist.Count(e => e.TrustStatus != TrustStatus.Removed);
-    public int TrustedPublishersCount => Whitelist.Where(e => e.TrustStatus == TrustStatus.Trusted && e.Publisher is not ("" or "-")).Select(e => e.Publisher!).Distinct(StringComparer.OrdinalIgnoreCase).Count();
+    public int TrustedPublishersCount => Whitelist.Where(e => e.TrustStatus == TrustStatus.Trusted && e.Publisher is not ("" or "-" or "Unknown")).Select(e => e.Publisher!).Distinct(StringComparer.OrdinalIgnoreCase).Count();
     /// <summary>
     /// Counts entries seen in the last 7 days, measured against local time, including removed
     /// entries.

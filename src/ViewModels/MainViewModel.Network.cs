@@ -283,7 +283,7 @@ public sealed partial class MainViewModel
 
         // Location is judged only when a path is known; pathless rows cannot be badLocation.
         bool badLocation = c.HasPath && _location.Classify(c.Path) == LocationStatus.Suspicious;
-        bool unknown = c.Signature == SignatureStatus.Unknown || c.Signature == SignatureStatus.NotChecked;
+        bool unknown = c.Signature is SignatureStatus.Unknown or SignatureStatus.NotChecked or SignatureStatus.Unsigned;
         bool suspiciousPort = c.Direction != ConnectionDirection.Listening
                               && SuspiciousPorts.Contains(c.RemotePort);
         bool blocked = !string.IsNullOrEmpty(c.RemoteAddress) && _blockedIps.Contains(c.RemoteAddress);
@@ -483,7 +483,7 @@ public sealed partial class MainViewModel
             || c.Pid.ToString().Contains(q)
             || Ic(c.RemoteAddress, q)
             || Ic(c.LocalAddress, q)
-            || c.RemotePort.ToString().Contains(q)
+            || c.Port.ToString().Contains(q)
             || Ic(c.Protocol, q);
     }
 

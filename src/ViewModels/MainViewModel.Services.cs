@@ -15,8 +15,8 @@ public sealed partial class MainViewModel
     /// <summary>
     /// Checks run in a fixed order and the first match wins. The script-host, LOLBin and
     /// missing-target checks apply even to validly signed tasks. The location, publisher, name and
-    /// frequency checks below apply only to unsigned ones, so a signed task that passes the first
-    /// three is always Normal.
+    /// frequency checks below apply only to unsigned tasks that run an executable, so a signed task
+    /// or one with no executable action (a COM handler) that passes the first three is Normal.
     /// </summary>
     private static (StartupRisk Risk, string Reason) ClassifyTaskRisk(ScheduledTaskItem item)
     {
@@ -52,7 +52,7 @@ public sealed partial class MainViewModel
         bool frequent = item.RepeatMinutes > 0 && item.RepeatMinutes <= 15;
         bool genericSuspiciousName = HasGenericSuspiciousName(item.Name);
 
-        if (!signed)
+        if (!signed && item.HasAction)
         {
             // The most specific reason is tested first, so the message shown names the strongest
             // combination that applies.

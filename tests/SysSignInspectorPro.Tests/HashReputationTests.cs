@@ -130,4 +130,19 @@ public class HashReputationTests
         Assert.NotNull(s.Lookup(H('c')));
         Assert.Null(s.Lookup(H('d')));
     }
+
+    [Fact]
+    public void Sql_dump_comment_lines_do_not_drop_the_statements_after_them()
+    {
+        var schema = Path.Combine(_dir, "schema.sql");
+        File.WriteAllText(schema, "-- NSRL schema\nCREATE TABLE METADATA (sha256 TEXT, file_name TEXT);\n");
+        var data = Path.Combine(_dir, "data.sql");
+        File.WriteAllText(data,
+            $"-- first row\n-- of two\nINSERT INTO METADATA VALUES('{new string('a', 64)}','a.exe');\n" +
+            $"-- second row\nINSERT INTO METADATA VALUES('{new string('b', 64)}','b.exe');\n-- end\n");
+
+        var res = _svc.ImportSqlDump(schema, data, Path.Combine(_dir, "c.db"), _ => { }, (_, _) => { }, CancellationToken.None);
+        Assert.True(res.Ok, res.Message);
+        Assert.Equal((2L, 0L), (res.Imported, res.Skipped));
+    }
 }
