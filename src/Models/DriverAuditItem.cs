@@ -102,8 +102,9 @@ public sealed class DriverAuditItem : ObservableObject {
 
     public List<string> DetectionSummary { get; } = new();
 
-    public bool IsWhitelisted { get; set; }
-    public bool IsBlocklisted { get; set; }
+    private bool _isWhitelisted, _isBlocklisted;
+    public bool IsWhitelisted { get => _isWhitelisted; set { if (Set(ref _isWhitelisted, value)) OnPropertyChanged(nameof(TrustDisplay)); } }
+    public bool IsBlocklisted { get => _isBlocklisted; set { if (Set(ref _isBlocklisted, value)) OnPropertyChanged(nameof(TrustDisplay)); } }
     /// <summary>
     /// Blocklist wins over whitelist when both flags are set.
     /// </summary>

@@ -65,7 +65,8 @@ public sealed class NetworkConnection : ObservableObject
         _ => "Could Not Verify"
     };
 
-    public string RiskAssessment { get; set; } = "";
+    private string _riskAssessment = "";
+    public string RiskAssessment { get => _riskAssessment; set => Set(ref _riskAssessment, value); }
 
     private NetworkStatus _status;
     public NetworkStatus Status {

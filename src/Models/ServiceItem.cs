@@ -3,8 +3,8 @@ using SysSignInspectorPro.Helpers;
 namespace SysSignInspectorPro.Models;
 
 /// <summary>
-/// Service row; State, Publisher, Signature, Sha256 and Risk notify the UI, the other fields do
-/// not.
+/// Service row; State, StartupTypeDisplay, Publisher, Signature, Sha256 and Risk notify the UI,
+/// the other fields do not.
 /// </summary>
 public sealed class ServiceItem : ObservableObject
 {
@@ -13,6 +13,7 @@ public sealed class ServiceItem : ObservableObject
     private SignatureStatus _signature;
     private ServiceRisk _risk;
     private string _state = "Unknown";
+    private string _startupTypeDisplay = "";
 
     public string Name { get; set; } = "";
     public string DisplayName { get; set; } = "";
@@ -25,7 +26,11 @@ public sealed class ServiceItem : ObservableObject
     }
 
     public string StartMode { get; set; } = "";
-    public string StartupTypeDisplay { get; set; } = "";
+    public string StartupTypeDisplay
+    {
+        get => _startupTypeDisplay;
+        set => Set(ref _startupTypeDisplay, value);
+    }
     public bool DelayedAutoStart { get; set; }
     public string PathName { get; set; } = "";
     public string Account { get; set; } = "-";

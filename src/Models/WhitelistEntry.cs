@@ -13,6 +13,7 @@ public sealed class WhitelistEntry : ObservableObject
     private bool _isSelected;
     private DateTime _lastSeenDate = DateTime.Now;
     private TrustStatus _trustStatus;
+    private string _signatureStatus = "-";
 
     /// <summary>
     /// Kept out of JSON so a saved selection is never restored.
@@ -40,7 +41,11 @@ public sealed class WhitelistEntry : ObservableObject
     /// Stored as text, not the SignatureStatus enum, so the property name shadows the type inside
     /// this class.
     /// </summary>
-    public string SignatureStatus { get; set; } = "-";
+    public string SignatureStatus
+    {
+        get => _signatureStatus;
+        set => Set(ref _signatureStatus, value);
+    }
 
     public string FileVersion { get; set; } = "-";
 

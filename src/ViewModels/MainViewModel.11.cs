@@ -239,7 +239,7 @@ namespace SysSignInspectorPro.ViewModels {
             }
             RebuildTrustIndex();
             SaveTrustLists();
-            RaiseTrustStats();
+            RaiseTrustStats(); RefreshDashboardTrust();
             Log($"Reverified {entry.FileName}: {entry.TrustStatusDisplay}.");
         }
 
@@ -265,7 +265,7 @@ namespace SysSignInspectorPro.ViewModels {
                     RebuildTrustIndex();
                 }
                 SaveTrustLists();
-                RaiseTrustStats();
+                RaiseTrustStats(); RefreshDashboardTrust();
                 Log($"Whitelist import: {added} new entr{(added == 1 ? "y" : "ies")} added.");
             } catch (Exception ex) { Log("Whitelist import failed: " + ex.Message); }
         }
@@ -402,7 +402,7 @@ namespace SysSignInspectorPro.ViewModels {
                     RebuildTrustIndex();
                 }
                 SaveTrustLists();
-                RaiseTrustStats();
+                RaiseTrustStats(); RefreshDashboardTrust();
                 Log($"Blocklist import: {added} new entr{(added == 1 ? "y" : "ies")} added (rule states reset).");
             } catch (Exception ex) { Log("Blocklist import failed: " + ex.Message); }
         }
