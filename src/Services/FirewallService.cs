@@ -225,8 +225,13 @@ public sealed class FirewallService
     public (bool ok, string message) BlockNetwork(string name, string programPath) =>
         AddBothDirections("SysSign Block Network - " + name, "block", programPath, null);
 
-    public (bool ok, string message) AllowNetwork(string name, string programPath) =>
-        AddBothDirections("SysSign Allow Network - " + name, "allow", programPath, null);
+    public (bool ok, string message) AllowNetwork(string name, string programPath)
+    {
+        // Block rules win over allow rules, so this program's own block rule for the name is
+        // lifted first, as AllowIp does; a missing block rule is not an error.
+        RunNetsh(BuildDeleteRuleArgs("SysSign Block Network - " + name));
+        return AddBothDirections("SysSign Allow Network - " + name, "allow", programPath, null);
+    }
 
     /// <summary>The rule name must stay "SysSign Block IP - {ip}": the Network page deletes that exact name.</summary>
     public (bool ok, string message) BlockIp(string ip)

@@ -73,7 +73,9 @@ public sealed class WdacService
         Directory.CreateDirectory(WorkDir);
         // A unique name per call keeps concurrent syncs from overwriting each other's path list.
         string pathsFile = Path.Combine(WorkDir, $"paths_{Guid.NewGuid():N}.txt");
-        File.WriteAllLines(pathsFile, paths);
+        // With a byte-order mark: Windows PowerShell 5.1 reads a file without one as ANSI, and a
+        // path such as C:\Users\José would then match no file.
+        File.WriteAllLines(pathsFile, paths, System.Text.Encoding.UTF8);
 
         // Each placeholder is inserted inside a single-quoted PowerShell string, so single quotes
         // must be doubled or a path containing one would end the literal early.
@@ -222,7 +224,7 @@ Write-Output 'WDAC_REMOVED'";
         {
             // The script goes to a temp file and runs with -File so multi-line text needs no
             // command-line quoting; finally deletes it on every path.
-            File.WriteAllText(file, script);
+            File.WriteAllText(file, script, System.Text.Encoding.UTF8);
             return RunTool("powershell.exe", $"-NoProfile -NonInteractive -ExecutionPolicy Bypass -File \"{file}\"", 120000);
         }
         catch (Exception ex) { return (false, ex.Message); }

@@ -385,8 +385,8 @@ namespace SysSignInspectorPro.ViewModels
         private void AddRecordsToWhitelist(IReadOnlyCollection<ProcessRecord> records)
         {
             // The list is filtered again because the picker or checked rows may include items that
-            // were added or hashed differently since the candidates were built. A duplicate hash
-            // would otherwise create a second entry.
+            // were added or hashed differently since the candidates were built. A listed hash, or
+            // a second row with the same hash, would otherwise create a second entry.
             var toAdd = records.Where(r => HasHash(r) && !_wlByHash.ContainsKey(r.Sha256!)).ToList();
             if (toAdd.Count == 0)
             {
@@ -408,7 +408,7 @@ namespace SysSignInspectorPro.ViewModels
                     flagged.Count > 0 ? MessageBoxImage.Warning : MessageBoxImage.Question) != MessageBoxResult.Yes)
                 return;
 
-            foreach (var record in toAdd)
+            foreach (var record in toAdd.DistinctBy(r => r.Sha256, StringComparer.OrdinalIgnoreCase))
                 AddWhitelistEntryFor(record, WhitelistWarningFor(record).Length > 0);
 
             RebuildTrustIndex();
@@ -437,7 +437,7 @@ namespace SysSignInspectorPro.ViewModels
             if (MessageBox.Show(msg, "Add to Blocklist", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
                 return;
 
-            foreach (var record in toAdd)
+            foreach (var record in toAdd.DistinctBy(r => r.Sha256, StringComparer.OrdinalIgnoreCase))
                 CreateBlocklistEntry(record);
 
             Log($"File added to blocklist. ({toAdd.Count} item(s))");

@@ -117,9 +117,9 @@ namespace SysSignInspectorPro.ViewModels {
                 if (_blByHash.ContainsKey(e.Sha256)) continue;
                 e.IsSelected = false;
                 // Rule flags and rule names in a loaded file describe rules on some other machine
-                // or an earlier state. They are cleared so this entry never claims a Firewall or
-                // AppLocker rule that does not exist here; the user has to apply blocks again.
-                e.NetworkBlocked = false; e.ExecutionBlocked = false;
+                // or an earlier state. They are cleared so this entry never claims a Firewall,
+                // AppLocker or WDAC block that does not exist here; the user has to apply blocks again.
+                e.NetworkBlocked = false; e.ExecutionBlocked = false; e.HashBlocked = false;
                 e.FirewallRuleName = ""; e.AppLockerRuleName = ""; e.RuleFailed = false;
                 // Status is derived from the flags, so it is recomputed after they are reset.
                 e.RefreshStatus();
@@ -322,9 +322,10 @@ namespace SysSignInspectorPro.ViewModels {
                 "Add to Blocklist", candidates) { Owner = Application.Current?.MainWindow };
             if (picker.ShowDialog() != true) return;
 
-            foreach (var r in picker.SelectedProcesses) CreateBlocklistEntry(r);
+            foreach (var r in picker.SelectedProcesses.DistinctBy(r => r.Sha256, StringComparer.OrdinalIgnoreCase)) CreateBlocklistEntry(r);
             Log($"File added to blocklist. ({picker.SelectedProcesses.Count} selected)");
             StatusText = $"{picker.SelectedProcesses.Count} file(s) added to blocklist";
+            ClearRowChecks();
             RefreshDashboardTrust();
             OfferToTerminateBlocklisted(picker.SelectedProcesses);
         }
@@ -376,10 +377,11 @@ namespace SysSignInspectorPro.ViewModels {
             // Attached Windows rules are removed before the entry is dropped. If elevation is
             // refused, the entry stays, so no rule is left without an entry that tracks it. A
             // failed unblock still lets removal continue.
-            if (entry.NetworkBlocked || entry.ExecutionBlocked) {
+            if (entry.NetworkBlocked || entry.ExecutionBlocked || entry.HashBlocked) {
                 if (!EnsureElevated("Removing the Windows rules attached to this entry")) return;
                 if (entry.NetworkBlocked) await UnblockNetworkAsync(entry);
                 if (entry.ExecutionBlocked) await UnblockExecutionAsync(entry);
+                if (entry.HashBlocked) await UnblockExecutionHashAsync(entry);
             }
             Blocklist.Remove(entry);
             RebuildTrustIndex();
@@ -395,7 +397,7 @@ namespace SysSignInspectorPro.ViewModels {
                 int added = 0;
                 foreach (var e in _trustService.ImportFrom<BlocklistEntry>(dlg.FileName).Where(e => !string.IsNullOrEmpty(e.Sha256))) {
                     if (_blByHash.ContainsKey(e.Sha256)) continue;
-                    e.NetworkBlocked = false; e.ExecutionBlocked = false;
+                    e.NetworkBlocked = false; e.ExecutionBlocked = false; e.HashBlocked = false;
                     e.FirewallRuleName = ""; e.AppLockerRuleName = ""; e.RuleFailed = false;
                     e.RefreshStatus();
                     Blocklist.Add(e); added++;

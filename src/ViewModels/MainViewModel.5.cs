@@ -375,7 +375,9 @@ public sealed partial class MainViewModel : ObservableObject
                 "Database exists", MessageBoxButton.OKCancel, MessageBoxImage.Warning);
             if (choice != MessageBoxResult.OK) return;
             // The old file is deleted before the build starts, so a cancelled or failed import
-            // leaves no database at this path.
+            // leaves no database at this path. Pooled connections keep a database opened earlier in
+            // the session open after they are disposed, so they are released first.
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
             try { File.Delete(dest); }
             catch (Exception ex) { MessageBox.Show("Could not replace the existing file: " + ex.Message, "Import", MessageBoxButton.OK, MessageBoxImage.Error); return; }
         }
