@@ -413,7 +413,7 @@ public sealed class HashReputationService
         // such as a table named END..., is dropped as well. Skipped statements count as neither
         // executed nor failed.
         if (upper.StartsWith("BEGIN") || upper.StartsWith("COMMIT") || upper.StartsWith("END") ||
-            upper.StartsWith("PRAGMA") || upper.StartsWith("--")) return false;
+            upper.StartsWith("PRAGMA")) return false;
 
         try
         {
