@@ -265,6 +265,8 @@ public static class CatalogVerifier
         }
         finally
         {
+            // The three path strings were copied to native memory by StructureToPtr.
+            Marshal.DestroyStructure<WINTRUST_CATALOG_INFO>(pInfo);
             Marshal.FreeHGlobal(pInfo);
         }
     }

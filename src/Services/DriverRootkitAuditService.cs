@@ -21,6 +21,10 @@ public sealed class DriverRootkitAuditService
 {
     private const string ServicesKey = @"SYSTEM\CurrentControlSet\Services";
 
+    /// <summary>False when the last inventory could not read the WMI driver list, so a driver
+    /// missing from it says nothing.</summary>
+    public bool WmiListRead { get; private set; }
+
     public List<DriverAuditItem> CollectInventory()
     {
         // Entries from all sources merge on driver file name, case-insensitively.
@@ -28,7 +32,7 @@ public sealed class DriverRootkitAuditService
 
         // Order matters: WMI overwrites ServiceName and Path, while the registry and loaded
         // modules only fill values still empty.
-        ReadWmi(map);
+        WmiListRead = ReadWmi(map);
         ReadRegistry(map);
         ReadLoadedModules(map);
 
@@ -52,9 +56,9 @@ public sealed class DriverRootkitAuditService
             var inWmi = (item.Source & DriverSource.Wmi) != 0;
             var inRegistry = (item.Source & DriverSource.Registry) != 0;
             var inLoaded = (item.Source & DriverSource.LoadedModule) != 0;
-            // Flags a registry entry missing from WMI, or a loaded module with no registry entry;
-            // WMI-only entries are not flagged.
-            item.EnumerationMismatch = (inRegistry && !inWmi) || (inLoaded && !inRegistry);
+            // Flags a registry entry missing from a WMI list that was read, or a loaded module with
+            // no registry entry; WMI-only entries are not flagged.
+            item.EnumerationMismatch = (inRegistry && !inWmi && WmiListRead) || (inLoaded && !inRegistry);
         }
 
         return map.Values.OrderBy(d => d.Name, StringComparer.OrdinalIgnoreCase).ToList();
@@ -72,7 +76,7 @@ public sealed class DriverRootkitAuditService
         return item;
     }
 
-    private static void ReadWmi(Dictionary<string, DriverAuditItem> map)
+    private static bool ReadWmi(Dictionary<string, DriverAuditItem> map)
     {
         try
         {
@@ -105,10 +109,11 @@ public sealed class DriverRootkitAuditService
                 // entries.
                 item.Source |= DriverSource.Wmi | DriverSource.Scm;
             }
+            return true;
         }
         catch
         {
-            /* ignore */
+            return false;
         }
     }
 

@@ -146,9 +146,10 @@ public sealed class HashReputationService
     public LookupSession? OpenLookup(string path)
     {
         if (string.IsNullOrWhiteSpace(path) || !File.Exists(path)) return null;
+        SqliteConnection? conn = null;
         try
         {
-            var conn = OpenReadOnly(path);
+            conn = OpenReadOnly(path);
             var kind = DetectSchema(conn);
             if (kind == SchemaKind.Unknown)
             {
@@ -161,6 +162,8 @@ public sealed class HashReputationService
         }
         catch
         {
+            // A file that is not a database fails on its first query; its connection is closed too.
+            conn?.Dispose();
             return null;
         }
     }

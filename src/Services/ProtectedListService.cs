@@ -29,6 +29,7 @@ public sealed class ProtectedListService
 
     /// <summary>Per-user HMAC key, stored DPAPI-protected under the data folder.</summary>
     private static string KeyPath => Path.Combine(SettingsService.DataFolder, "listkey.bin");
+    private static byte[]? _key;
 
     /// <summary>Export any keyed list (whitelist or blacklist). <paramref name="listType"/> is
     /// "Whitelist" or "Blacklist" and is bound into the HMAC so the type can't be swapped.</summary>
@@ -116,12 +117,11 @@ public sealed class ProtectedListService
     /// by another account. A list signed here can only be verified by this user profile.</summary>
     private static byte[] GetOrCreateKey()
     {
-        try
-        {
-            if (File.Exists(KeyPath))
-                return ProtectedData.Unprotect(File.ReadAllBytes(KeyPath), null, DataProtectionScope.CurrentUser);
-        }
-        catch { /* fall through and regenerate */ }
+        if (_key != null) return _key;
+        // A key file that cannot be read is reported, not replaced: a new key would leave every
+        // list saved before unverifiable.
+        if (File.Exists(KeyPath))
+            return _key = ProtectedData.Unprotect(File.ReadAllBytes(KeyPath), null, DataProtectionScope.CurrentUser);
 
         var key = RandomNumberGenerator.GetBytes(32);
         try
@@ -129,7 +129,7 @@ public sealed class ProtectedListService
             Directory.CreateDirectory(SettingsService.DataFolder);
             File.WriteAllBytes(KeyPath, ProtectedData.Protect(key, null, DataProtectionScope.CurrentUser));
         }
-        catch { /* proceed with an in-memory key */ }
-        return key;
+        catch { /* proceed with an in-memory key, kept for the rest of the session */ }
+        return _key = key;
     }
 }

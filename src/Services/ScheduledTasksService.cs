@@ -33,16 +33,13 @@ public sealed class ScheduledTasksService
         var type = Type.GetTypeFromProgID("Schedule.Service");
         if (type is null) return items;
 
-        dynamic? svc = null;
-        try
-        {
-            svc = Activator.CreateInstance(type);
-            if (svc is null) return items;
-            svc.Connect();
-            dynamic folder = svc.GetFolder("\\");
-            Recurse(folder, items);
-        }
-        catch { }
+        // A failed connection or root folder is thrown to the caller, so it is not shown as a
+        // system with no tasks.
+        dynamic? svc = Activator.CreateInstance(type);
+        if (svc is null) return items;
+        svc.Connect();
+        dynamic folder = svc.GetFolder("\\");
+        Recurse(folder, items);
         return items.OrderBy(i => i.Name, StringComparer.OrdinalIgnoreCase).ToList();
     }
 

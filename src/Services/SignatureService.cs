@@ -143,7 +143,8 @@ public sealed class SignatureService
         finally
         {
             // The buffer is freed only after the CLOSE call, since WinVerifyTrust reads it through
-            // pFile until then.
+            // pFile until then; the path string StructureToPtr copied is released with it.
+            Marshal.DestroyStructure<NativeMethods.WINTRUST_FILE_INFO>(pFile);
             Marshal.FreeHGlobal(pFile);
         }
     }

@@ -28,9 +28,9 @@ public sealed class TrustListService
 
     public List<BlocklistEntry> LoadBlocklist() => LoadFile<BlocklistEntry>(BlocklistPath);
 
-    public void SaveWhitelist(IEnumerable<WhitelistEntry> entries) => SaveFile(WhitelistPath, entries);
+    public string? SaveWhitelist(IEnumerable<WhitelistEntry> entries) => SaveFile(WhitelistPath, entries);
 
-    public void SaveBlocklist(IEnumerable<BlocklistEntry> entries) => SaveFile(BlocklistPath, entries);
+    public string? SaveBlocklist(IEnumerable<BlocklistEntry> entries) => SaveFile(BlocklistPath, entries);
 
     public void ExportTo<T>(string filePath, IEnumerable<T> entries) =>
         File.WriteAllText(filePath, JsonSerializer.Serialize(entries.ToList(), JsonOptions));
@@ -61,19 +61,20 @@ public sealed class TrustListService
     }
 
     /// <summary>
-    /// Failures are swallowed, so a save that hits a locked or read-only file leaves the old file
-    /// and reports nothing.
+    /// Never throws: a save that hits a locked or read-only file leaves the old file and returns
+    /// the reason (null when saved), which the trust lists report and history ignores.
     /// </summary>
-    internal static void SaveFile<T>(string path, IEnumerable<T> entries)
+    internal static string? SaveFile<T>(string path, IEnumerable<T> entries)
     {
         try
         {
             Directory.CreateDirectory(SettingsService.DataFolder);
             File.WriteAllText(path, JsonSerializer.Serialize(entries.ToList(), JsonOptions));
+            return null;
         }
-        catch
+        catch (Exception ex)
         {
-            // best-effort persistence
+            return ex.Message;
         }
     }
 }

@@ -119,8 +119,7 @@ public sealed class WdacService
 
         if (!IsSupported(out string reason)) return (false, reason);
 
-        // The script prints WDAC_REMOVED even when CiTool fails, so success here means the script
-        // ran, not that the policy was unloaded.
+        // The script prints WDAC_REMOVED only when CiTool reported the policy removed.
         var (ok, output) = RunPowerShell(RemoveScript.Replace("__OLDID__", EscapeSingleQuotes(oldId)));
         if (ok && output.Contains("WDAC_REMOVED"))
         {
@@ -159,14 +158,16 @@ if (Test-Path -LiteralPath $pathsFile) {
 
 $final = Join-Path $work 'SysSignDeny.xml'
 $denyRules = @()
+$blocked = 0
 foreach ($p in $paths) {
-    try { $denyRules += New-CIPolicyRule -DriverFilePath $p -Level Hash -Deny } catch { }
+    try { $denyRules += New-CIPolicyRule -DriverFilePath $p -Level Hash -Deny; $blocked++ } catch { }
 }
 
+# With no deny rule the policy would allow everything, so that is a failure, not a deployment.
 if ($denyRules.Count -gt 0) {
     Merge-CIPolicy -OutputFilePath $final -PolicyPaths $template -Rules $denyRules | Out-Null
 } else {
-    Copy-Item -LiteralPath $template -Destination $final -Force
+    throw 'No hash rule could be created for the listed files.'
 }
 
 # Convert to a multiple-policy-format base policy with a fresh GUID.
@@ -188,18 +189,22 @@ if (-not $polId) { throw 'Could not read the generated PolicyID.' }
 $cip = Join-Path $work ($polId + '.cip')
 ConvertFrom-CIPolicy -XmlFilePath $final -BinaryFilePath $cip | Out-Null
 
+# A native command's failure does not stop the script, so the exit code is checked; the old
+# policy is removed only once the new one is deployed, so a failed update leaves it in force.
+& CiTool --update-policy $cip -json | Out-Null
+if ($LASTEXITCODE -ne 0) { throw ""CiTool could not deploy the policy (exit code $LASTEXITCODE)."" }
 if ($oldId -and ($oldId -ne $polId)) {
     try { & CiTool --remove-policy $oldId -json | Out-Null } catch { }
 }
-& CiTool --update-policy $cip -json | Out-Null
 
 Write-Output ('POLICYID=' + $polId)
-Write-Output ('COUNT=' + $paths.Count)
+Write-Output ('COUNT=' + $blocked)
 Write-Output 'WDAC_OK'";
 
     private const string RemoveScript = @"$ErrorActionPreference = 'Stop'
 $oldId = '__OLDID__'
-try { & CiTool --remove-policy $oldId -json | Out-Null } catch { }
+& CiTool --remove-policy $oldId -json | Out-Null
+if ($LASTEXITCODE -ne 0) { throw ""CiTool could not remove the policy (exit code $LASTEXITCODE)."" }
 Write-Output 'WDAC_REMOVED'";
 
     private static string ExtractValue(string output, string key)

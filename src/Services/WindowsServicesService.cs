@@ -105,11 +105,13 @@ public sealed class WindowsServicesService
 
     public (bool ok, string message) Restart(ServiceItem item)
     {
-        // The stop result is ignored; the loop polls up to 20 times at 250 ms, about 5 seconds,
-        // and starts anyway if the service is still stopping.
-        Stop(item);
-        // Stop() of an already-stopped service returns an error code we deliberately don't
-        // surface here; only the final Start() result matters for the user-facing outcome.
+        // The loop polls up to 20 times at 250 ms, about 5 seconds, and starts anyway if the
+        // service is still stopping.
+        var stop = Stop(item);
+        // Stop() of an already-stopped service returns an error code that is not surfaced; a
+        // refused stop (e.g. dependent services running) that leaves it running is.
+        if (!stop.ok && CurrentState(item.Name) == "Running")
+            return (false, "Could not stop the service: " + stop.message);
         for (int i = 0; i < 20; i++)
         {
             string state = CurrentState(item.Name);

@@ -269,12 +269,12 @@ public sealed class WmiPersistenceService
     private static string? ExtractFile(string? command)
     {
         if (string.IsNullOrWhiteSpace(command)) return null;
-        // Only drive-letter paths ending in an extension of 1 to 5 characters are candidates, and
-        // the first one that exists on disk is returned, so paths on network shares or inside
-        // environment variables are never matched.
-        foreach (Match m in Regex.Matches(command, @"([a-zA-Z]:\\[^""\s]+(?:\.[a-zA-Z0-9]{1,5}))"))
+        // Only drive-letter paths ending in an extension of 1 to 5 characters are candidates (a
+        // quoted one may hold spaces), and the first one that exists on disk is returned, so paths
+        // on network shares or inside environment variables are never matched.
+        foreach (Match m in Regex.Matches(command, @"""([a-zA-Z]:\\[^""]+\.[a-zA-Z0-9]{1,5})""|([a-zA-Z]:\\[^""\s]+(?:\.[a-zA-Z0-9]{1,5}))"))
         {
-            string p = m.Groups[1].Value.Trim('"');
+            string p = (m.Groups[1].Success ? m.Groups[1] : m.Groups[2]).Value.Trim('"');
             try { if (File.Exists(p)) return p; } catch { }
         }
         return null;

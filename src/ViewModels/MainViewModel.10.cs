@@ -185,8 +185,9 @@ namespace SysSignInspectorPro.ViewModels
 
         private void SaveTrustLists()
         {
-            _trustService.SaveWhitelist(Whitelist);
-            _trustService.SaveBlocklist(Blocklist);
+            var error = _trustService.SaveWhitelist(Whitelist);
+            error = _trustService.SaveBlocklist(Blocklist) ?? error;
+            if (error != null) Log("Could not save the trust lists - changes will be lost on restart: " + error);
         }
 
         // ====================================================================

@@ -553,7 +553,8 @@ public void RecordHistory(string module, string scanType, int itemsScanned, int 
             var inventory = await Task.Run(() => _driverService.CollectInventory());
             DriverLog($"Loaded drivers enumerated: {inventory.Count}.");
             DriverLog("Services registry scanned.");
-            DriverLog("WMI driver list scanned.");
+            DriverLog(_driverService.WmiListRead ? "WMI driver list scanned."
+                : "WMI driver list could not be read; registry entries are not compared with it.");
             // The bound collection is replaced on this thread after the background inventory
             // returns, not inside Task.Run.
             Drivers.Clear();

@@ -35,10 +35,12 @@ public sealed partial class MainViewModel
         bool couldNotVerify = d.Signature is SignatureStatus.Unknown or SignatureStatus.NotFound or SignatureStatus.Error;
 
         // Mismatch means either the driver is loaded but absent from both WMI and the registry, or
-        // it is a loaded boot/system-start driver that the registry lists and WMI does not.
+        // it is a loaded boot/system-start driver that the registry lists and a WMI list that was
+        // read does not.
         d.EnumerationMismatch =
             (d.Loaded && !d.Source.HasFlag(DriverSource.Wmi) && !d.Source.HasFlag(DriverSource.Registry))
-          || (d.Source.HasFlag(DriverSource.Registry) && !d.Source.HasFlag(DriverSource.Wmi) && d.Loaded && boot);
+          || (d.Source.HasFlag(DriverSource.Registry) && !d.Source.HasFlag(DriverSource.Wmi) && d.Loaded && boot
+              && _driverService.WmiListRead);
         // A validly signed driver never counts as a mismatch, even when the sources disagree.
         d.EnumerationMismatch = d.EnumerationMismatch && !signed;
 

@@ -60,8 +60,19 @@ public class TrustListTests
 
 public class ProtectedListTests
 {
-    // Off Windows DPAPI is missing, so every call makes a fresh in-memory key and a saved list can
-    // never verify here: only the rejections are tested.
+    // Off Windows DPAPI is missing, so the key file cannot be written: the key is kept in memory.
+
+    [Fact]
+    public void Saved_list_verifies_when_the_key_file_cannot_be_written()
+    {
+        var file = Path.Combine(TestEnvironment.NewFolder(), "wl.txt");
+        var svc = new ProtectedListService();
+        svc.Save(file, "Whitelist", new[] { new WhitelistEntry { Sha256 = "aa11" } });
+
+        var res = svc.Load<WhitelistEntry>(file, "Whitelist");
+        Assert.Equal(ProtectedListService.LoadStatus.Ok, res.Status);
+        Assert.Equal("aa11", Assert.Single(res.Items).Sha256);
+    }
 
     [Fact]
     public void Edited_protected_file_is_rejected_as_tampered()
