@@ -58,6 +58,9 @@ public partial class App : Application
         _instanceMutex = null;
     }
 
+    /// <summary>Takes the lock back when the elevated copy was not started after all.</summary>
+    public void RetakeSingleInstanceLock() => _instanceMutex ??= new Mutex(true, MutexName, out _);
+
     private static void SignalFirstInstance()
     {
         try

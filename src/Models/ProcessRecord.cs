@@ -115,7 +115,7 @@ public sealed class ProcessRecord : ObservableObject
     /// <summary>
     /// The backing field is declared further down with the other file metadata.
     /// </summary>
-    public string Sha256 { get => _sha256; set { if (Set(ref _sha256, value)) OnPropertyChanged(nameof(Sha256Short)); } }
+    public string Sha256 { get => _sha256; set { if (Set(ref _sha256, value)) { OnPropertyChanged(nameof(Sha256Short)); OnPropertyChanged(nameof(WhitelistMatchDisplay)); } } }
     public string Sha256Short => string.IsNullOrEmpty(Sha256) ? "-" : Sha256.Length > 16 ? Sha256[..16] + "..." : Sha256;
 
     private string _trustedSha256 = "";

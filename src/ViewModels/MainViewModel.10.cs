@@ -111,11 +111,13 @@ namespace SysSignInspectorPro.ViewModels
                 case BlocklistEntry e:
                     return e;
                 // A process row maps to its blocklist entry only through an exact hash match. Rows
-                // without a hash, or whose hash is not blocklisted, fall back to the selected
-                // blocklist entry.
+                // without a hash, or whose hash is not blocklisted, have none: they never act on
+                // the selected blocklist entry.
                 case ProcessRecord r when !string.IsNullOrEmpty(r.Sha256) &&
                                           _blByHash.TryGetValue(r.Sha256, out var byHash):
                     return byHash;
+                case ProcessRecord:
+                    return null;
                 default:
                     return SelectedBlocklistEntry;
             }

@@ -190,7 +190,8 @@ namespace SysSignInspectorPro.ViewModels {
         /// <summary>
         /// The parameter may be an entry itself or a process row. For a row, the trusted hash is
         /// tried before the current hash, so a file whose hash changed can still find its whitelist
-        /// entry. Anything else falls back to the grid selection.
+        /// entry; a row with neither listed removes nothing. Anything else falls back to the grid
+        /// selection.
         /// </summary>
         private void RemoveFromWhitelist(object? param) {
             var entry = param switch {
@@ -199,6 +200,7 @@ namespace SysSignInspectorPro.ViewModels {
                                      _wlByHash.TryGetValue(r.TrustedSha256!, out var w) => w,
                 ProcessRecord r when !string.IsNullOrEmpty(r.Sha256) &&
                                      _wlByHash.TryGetValue(r.Sha256!, out var w) => w,
+                ProcessRecord => null,
                 _ => SelectedWhitelistEntry
             };
             if (entry == null) { Log("No whitelist entry selected to remove."); return; }
@@ -375,13 +377,22 @@ namespace SysSignInspectorPro.ViewModels {
             if (entry == null) { Log("No blocklist entry selected to remove."); return; }
 
             // Attached Windows rules are removed before the entry is dropped. If elevation is
-            // refused, the entry stays, so no rule is left without an entry that tracks it. A
-            // failed unblock still lets removal continue.
-            if (entry.NetworkBlocked || entry.ExecutionBlocked || entry.HashBlocked) {
+            // refused or an unblock fails, the entry stays, so no rule is left without an entry
+            // that tracks it.
+            if (entry.NetworkBlocked || entry.ExecutionBlocked || entry.HashBlocked || !string.IsNullOrEmpty(entry.AppLockerRuleName)) {
                 if (!EnsureElevated("Removing the Windows rules attached to this entry")) return;
                 if (entry.NetworkBlocked) await UnblockNetworkAsync(entry);
                 if (entry.ExecutionBlocked) await UnblockExecutionAsync(entry);
+                // An AppLocker rule kept from a failed ACL deny has no execution block to lift it.
+                else if (!string.IsNullOrEmpty(entry.AppLockerRuleName)) {
+                    var (removed, _) = await Task.Run(() => _appLocker.RemoveRule(entry.AppLockerRuleName));
+                    if (removed) entry.AppLockerRuleName = "";
+                }
                 if (entry.HashBlocked) await UnblockExecutionHashAsync(entry);
+                if (entry.NetworkBlocked || entry.ExecutionBlocked || entry.HashBlocked || !string.IsNullOrEmpty(entry.AppLockerRuleName)) {
+                    Log("File kept on the blocklist: a Windows rule attached to it could not be removed.");
+                    return;
+                }
             }
             Blocklist.Remove(entry);
             RebuildTrustIndex();
@@ -503,10 +514,14 @@ namespace SysSignInspectorPro.ViewModels {
                 OfferToCloseRunning(entry.FullPath, entry.FileName);
             } else {
                 entry.RuleFailed = true;
+                // A created AppLocker rule is recorded so that removing the entry lifts it.
+                entry.AppLockerRuleName = alOk ? ruleName : "";
                 entry.Notes = "Execution block FAILED: " + acl.reason;
                 entry.RefreshStatus();
                 Log("Execution block FAILED (ACL): " + acl.reason);
-                if (alOk) Log("An AppLocker rule was created, but it is not enforced on this edition, so the file is NOT blocked.");
+                if (alOk) Log(enforceable
+                    ? "An AppLocker rule was created and is enforced, so AppLocker alone blocks the file; removing the entry removes the rule."
+                    : "An AppLocker rule was created, but it is not enforced on this edition, so the file is NOT blocked.");
             }
             SaveTrustLists(); RaiseTrustStats();
             SyncRecordsWithEntry(entry);

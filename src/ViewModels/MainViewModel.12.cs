@@ -310,10 +310,12 @@ namespace SysSignInspectorPro.ViewModels;
                 }
                 catch (System.ComponentModel.Win32Exception)
                 {
+                    (System.Windows.Application.Current as App)?.RetakeSingleInstanceLock();
                     Log("Elevation cancelled - the action was not performed.");
                 }
                 catch (Exception ex)
                 {
+                    (System.Windows.Application.Current as App)?.RetakeSingleInstanceLock();
                     Log("Could not restart elevated: " + ex.Message);
                 }
             }

@@ -101,14 +101,14 @@ public sealed partial class MainViewModel : ObservableObject
     /// <summary>User has already reviewed this process (blocklisted or whitelisted).</summary>
     private static bool IsTrustListed(ProcessRecord r) => r.IsBlocklisted || r.IsWhitelisted;
 
-    // CSV cell escaping: quote if it contains a comma or an existing quote.
+    // CSV cell escaping: quote if it contains a comma, an existing quote or a line break.
     private static string CsvCell(string? v)
     {
         // Null writes as an empty cell.
         v ??= "";
-        // Only commas and quotes force quoting; embedded quotes are doubled, so a"b becomes
-        // "a""b". Newlines alone do not cause quoting.
-        return v.Contains(',') || v.Contains('"') ? "\"" + v.Replace("\"", "\"\"") + "\"" : v;
+        // Commas, quotes and line breaks force quoting; embedded quotes are doubled, so a"b
+        // becomes "a""b".
+        return v.Contains(',') || v.Contains('"') || v.Contains('\n') || v.Contains('\r') ? "\"" + v.Replace("\"", "\"\"") + "\"" : v;
     }
 
     private static bool IsNsrlSchemaFile(string f) => Path.GetFileName(f).ToLowerInvariant().Contains("schema");

@@ -115,6 +115,7 @@ public sealed partial class MainViewModel
         else if (d.Publisher is "-" or "")
         {
             Raise(DriverRiskLevel.Low, DriverAuditStatus.Warning);
+            d.DetectionSummary.Add("Signer (publisher) name unavailable");
         }
 
         // --- kernel hook clue (heuristic) ---

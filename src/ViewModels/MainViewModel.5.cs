@@ -170,6 +170,14 @@ public sealed partial class MainViewModel : ObservableObject
                 ValidateHashDb(path);
                 break;
             case ".sql":
+                // One import at a time: a second would share the first one's busy flag and cancel
+                // source (Browse stays enabled while an import runs).
+                if (HashImporting)
+                {
+                    MessageBox.Show("An SQL dump import is already running. Wait for it to finish or cancel it first.",
+                        "Import SQL dump", MessageBoxButton.OK, MessageBoxImage.Information);
+                    break;
+                }
                 // Fire-and-forget: the flow's failures surface through its own message boxes, not
                 // through this call.
                 _ = ImportSqlDumpFlowAsync(path);

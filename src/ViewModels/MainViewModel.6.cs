@@ -67,7 +67,7 @@ public sealed partial class MainViewModel : ObservableObject
         bool cancelled = false;
         try
         {
-            await Task.Run(() =>
+            var result = await Task.Run(() =>
             {
                 // One service instance for the whole scan: the hash database is
                 // opened and published once, not re-queried per file.
@@ -80,12 +80,6 @@ public sealed partial class MainViewModel : ObservableObject
                     // HashDisplayCap are counted but not shown.
                     App.Current?.Dispatcher.Invoke(() => { if (HashResults.Count < HashDisplayCap) HashResults.Add(r); });
                 });
-                // The final totals come from the scan result and overwrite whatever the last
-                // progress report set, since a queued progress callback may lag behind.
-                HashesCheckedCount = scan.ScannedFiles;
-                KnownMaliciousCount = scan.KnownMaliciousCount;
-                KnownSoftwareCount = scan.KnownSoftwareCount;
-                NotFoundCount = scan.NotFoundCount;
                 var parts = new List<string>();
                 if (scan.HashFilesSkipped > 0) parts.Add($"{scan.HashFilesSkipped} hash file(s) failed or unreadable");
                 if (scan.SkippedFolders > 0) parts.Add($"{scan.SkippedFolders} folder(s) not scanned");
@@ -94,7 +88,15 @@ public sealed partial class MainViewModel : ObservableObject
                     (parts.Count > 0 ? " (" + string.Join("; ", parts) + ".)" : ""));
                 if (scan.SecurityProductsExcluded > 0)
                     HashRepLog_Add($"Security product files were not counted as malicious ({scan.SecurityProductsExcluded}).");
+                return scan;
             }, token);
+            // The final totals come from the scan result and overwrite whatever the last progress
+            // report set. They are set here, after the await, because queued progress callbacks
+            // run on the dispatcher before this continuation and would otherwise overwrite them.
+            HashesCheckedCount = result.ScannedFiles;
+            KnownMaliciousCount = result.KnownMaliciousCount;
+            KnownSoftwareCount = result.KnownSoftwareCount;
+            NotFoundCount = result.NotFoundCount;
         }
         catch (OperationCanceledException) { cancelled = true; }
         catch (Exception ex)
@@ -251,9 +253,9 @@ public sealed partial class MainViewModel : ObservableObject
 
     private static string Csv(string s)
     {
-        // Fields with a comma or quote are wrapped in quotes and inner quotes doubled, e.g. a"b
-        // becomes "a""b". A value with a line break but no comma or quote is written unquoted.
-        return s.Contains(',') || s.Contains('"') ? "\"" + s.Replace("\"", "\"\"") + "\"" : s;
+        // Fields with a comma, quote or line break are wrapped in quotes and inner quotes doubled,
+        // e.g. a"b becomes "a""b".
+        return s.Contains(',') || s.Contains('"') || s.Contains('\n') || s.Contains('\r') ? "\"" + s.Replace("\"", "\"\"") + "\"" : s;
     }
 
     // HashRepLog mutations can originate from a background/progress callback;

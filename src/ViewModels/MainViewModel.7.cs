@@ -163,12 +163,13 @@ public sealed partial class MainViewModel
 
     private void StartRealtime()
     {
-        // All per-session sets are cleared so keys handled in an earlier session are checked again
-        // against the fresh baseline.
-        _rtBaseline.Clear();
-        _rtHandled.Clear();
-        _rtSeenOnce.Clear();
-        _rtPending.Clear();
+        // All per-session sets start empty so keys handled in an earlier session are checked again
+        // against the fresh baseline. They are new sets, not cleared ones, because a detection pass
+        // of the last session may still run on the worker and use the old ones.
+        _rtHandled = new(StringComparer.OrdinalIgnoreCase);
+        _rtSeenOnce = new(StringComparer.OrdinalIgnoreCase);
+        _rtPending = new(StringComparer.OrdinalIgnoreCase);
+        var baseline = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         var count = 0;
         try
@@ -178,11 +179,12 @@ public sealed partial class MainViewModel
             // first tick.
             foreach (var r in _collector.Collect(true))
             {
-                _rtBaseline.Add(KeyOf(r));
+                baseline.Add(KeyOf(r));
                 count++;
             }
         }
         catch (Exception ex) { RtLog("Snapshot error: " + ex.Message); }
+        _rtBaseline = baseline;
 
         RtNewSeen = RtSuspicious = RtBlocked = 0;
         IsRealtimeActive = true;

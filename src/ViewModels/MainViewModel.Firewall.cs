@@ -86,6 +86,9 @@ namespace SysSignInspectorPro.ViewModels
                 return;
             }
 
+            // Cleared again: a load that overlapped this one (e.g. a reload after a block action)
+            // may have filled the list while this one awaited its snapshot.
+            FirewallRules.Clear();
             // Risk and reason are set before the item is added, so the filter and counts never see
             // an unclassified rule.
             foreach (var r in snap.Rules)

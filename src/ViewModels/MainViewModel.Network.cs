@@ -171,8 +171,13 @@ public sealed partial class MainViewModel
         _netTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
         _netTimer.Tick += async (_, _) =>
         {
+            // An async void handler: a failed refresh is handled here as the command path does,
+            // so it cannot escape onto the dispatcher.
             if (CurrentSection == "Network" && AutoRefreshNetwork)
-                await RefreshNetworkAsync();
+            {
+                try { await RefreshNetworkAsync(); }
+                catch (Exception ex) { OnCommandError(ex); }
+            }
         };
         _netTimer.Start();
 

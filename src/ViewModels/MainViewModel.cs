@@ -272,14 +272,14 @@ public sealed partial class MainViewModel : ObservableObject
     private System.Windows.Media.PointCollection _downloadPoints = new();
 
     private System.Windows.Threading.DispatcherTimer? _rtTimer;
-    private readonly HashSet<string> _rtBaseline = new(StringComparer.OrdinalIgnoreCase);
-    private readonly HashSet<string> _rtHandled = new(StringComparer.OrdinalIgnoreCase);
-    private readonly HashSet<string> _rtSeenOnce = new(StringComparer.OrdinalIgnoreCase);
+    private HashSet<string> _rtBaseline = new(StringComparer.OrdinalIgnoreCase);
+    private HashSet<string> _rtHandled = new(StringComparer.OrdinalIgnoreCase);
+    private HashSet<string> _rtSeenOnce = new(StringComparer.OrdinalIgnoreCase);
     /// <summary>
     /// Counts retries per path for Could Not Verify results; after CouldNotVerifyMaxRetries (2)
     /// further attempts the path is treated as handled.
     /// </summary>
-    private readonly Dictionary<string, int> _rtPending = new(StringComparer.OrdinalIgnoreCase);
+    private Dictionary<string, int> _rtPending = new(StringComparer.OrdinalIgnoreCase);
     private const int CouldNotVerifyMaxRetries = 2;
     private bool _rtScanning;
 

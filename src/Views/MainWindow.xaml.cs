@@ -183,11 +183,13 @@ namespace SysSignInspectorPro.Views
             }
             catch (System.ComponentModel.Win32Exception)
             {
-                // UAC cancelled by the user - carry on with limited visibility.
+                // UAC cancelled by the user - carry on with limited visibility, single instance again.
+                (System.Windows.Application.Current as App)?.RetakeSingleInstanceLock();
                 _viewModel.LogInfo("Elevation cancelled - continuing with limited visibility.");
             }
             catch (Exception ex)
             {
+                (System.Windows.Application.Current as App)?.RetakeSingleInstanceLock();
                 _viewModel.LogInfo("Could not restart elevated: " + ex.Message);
             }
         }

@@ -1,3 +1,4 @@
+using System.Collections.Specialized;
 using System.Windows.Controls;
 using SysSignInspectorPro.ViewModels;
 
@@ -11,14 +12,18 @@ public partial class SystemScanView : UserControl
 
         // Whenever a new log line arrives, keep the view pinned to the bottom
         // so the user always sees the most recent activity.
-        DataContextChanged += (_, _) =>
+        DataContextChanged += (_, e) =>
         {
-            if (DataContext is MainViewModel vm)
+            // The handler moves from the old context to the new one, so a reassigned context
+            // neither adds a second handler nor keeps the view alive from the old view model.
+            if (e.OldValue is MainViewModel old)
+                old.LogEntries.CollectionChanged -= OnLogEntriesChanged;
+            if (e.NewValue is MainViewModel vm)
             {
-                // The subscription is added on every DataContext change and never removed, so a
-                // reassigned or repeated context adds more handlers.
-                vm.LogEntries.CollectionChanged += (_, _) => LogScroll.ScrollToEnd();
+                vm.LogEntries.CollectionChanged += OnLogEntriesChanged;
             }
         };
     }
+
+    private void OnLogEntriesChanged(object? sender, NotifyCollectionChangedEventArgs e) => LogScroll.ScrollToEnd();
 }
