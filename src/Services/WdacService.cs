@@ -119,7 +119,7 @@ public sealed class WdacService
 
         if (!IsSupported(out string reason)) return (false, reason);
 
-        // The script prints WDAC_REMOVED only when CiTool reported the policy removed.
+        // The script prints WDAC_REMOVED only when the policy is no longer loaded.
         var (ok, output) = RunPowerShell(RemoveScript.Replace("__OLDID__", EscapeSingleQuotes(oldId)));
         if (ok && output.Contains("WDAC_REMOVED"))
         {
@@ -204,7 +204,11 @@ Write-Output 'WDAC_OK'";
     private const string RemoveScript = @"$ErrorActionPreference = 'Stop'
 $oldId = '__OLDID__'
 & CiTool --remove-policy $oldId -json | Out-Null
-if ($LASTEXITCODE -ne 0) { throw ""CiTool could not remove the policy (exit code $LASTEXITCODE)."" }
+$rc = $LASTEXITCODE
+# A failure counts only while the policy is still listed; one already gone is removed.
+if ($rc -ne 0 -and ((CiTool --list-policies -json | Out-String) -match $oldId.Trim('{', '}'))) {
+    throw ""CiTool could not remove the policy (exit code $rc).""
+}
 Write-Output 'WDAC_REMOVED'";
 
     private static string ExtractValue(string output, string key)
