@@ -379,7 +379,8 @@ namespace SysSignInspectorPro.ViewModels {
             // Attached Windows rules are removed before the entry is dropped. If elevation is
             // refused or an unblock fails, the entry stays, so no rule is left without an entry
             // that tracks it.
-            if (entry.NetworkBlocked || entry.ExecutionBlocked || entry.HashBlocked || !string.IsNullOrEmpty(entry.AppLockerRuleName)) {
+            bool HasRules() => entry.NetworkBlocked || entry.ExecutionBlocked || entry.HashBlocked || !string.IsNullOrEmpty(entry.AppLockerRuleName);
+            if (HasRules()) {
                 if (!EnsureElevated("Removing the Windows rules attached to this entry")) return;
                 if (entry.NetworkBlocked) await UnblockNetworkAsync(entry);
                 if (entry.ExecutionBlocked) await UnblockExecutionAsync(entry);
@@ -389,7 +390,7 @@ namespace SysSignInspectorPro.ViewModels {
                     if (removed) entry.AppLockerRuleName = "";
                 }
                 if (entry.HashBlocked) await UnblockExecutionHashAsync(entry);
-                if (entry.NetworkBlocked || entry.ExecutionBlocked || entry.HashBlocked || !string.IsNullOrEmpty(entry.AppLockerRuleName)) {
+                if (HasRules()) {
                     Log("File kept on the blocklist: a Windows rule attached to it could not be removed.");
                     return;
                 }

@@ -19,9 +19,7 @@ public partial class SystemScanView : UserControl
             if (e.OldValue is MainViewModel old)
                 old.LogEntries.CollectionChanged -= OnLogEntriesChanged;
             if (e.NewValue is MainViewModel vm)
-            {
                 vm.LogEntries.CollectionChanged += OnLogEntriesChanged;
-            }
         };
     }
 
