@@ -206,7 +206,7 @@ public sealed class HashReputationService
                 string name = rd.IsDBNull(0) ? "-" : rd.GetString(0);
                 // For NSRL the file name is carried in the LastUpdated slot, because the HashHit
                 // record has no file-name field.
-                return new HashHit(HashVerdict.KnownSoftware, "NSRL", "-", Blank(name));
+                return new HashHit(HashVerdict.KnownSoftware, "NSRL", "-", OrDash(name));
             }
             _param.Value = sha256.ToLowerInvariant();
             using var r = _cmd.ExecuteReader();
@@ -215,14 +215,14 @@ public sealed class HashReputationService
             string source = r.IsDBNull(1) ? "-" : r.GetString(1);
             string family = r.IsDBNull(2) ? "-" : r.GetString(2);
             string updated = r.IsDBNull(3) ? "-" : r.GetString(3);
-            return new HashHit(MapVerdict(verdict), Blank(source), Blank(family), Blank(updated));
+            return new HashHit(MapVerdict(verdict), OrDash(source), OrDash(family), OrDash(updated));
         }
 
         /// <summary>
         /// Disposes the command before the connection that owns it.
         /// </summary>
         public void Dispose() { _cmd.Dispose(); _conn.Dispose(); }
-        private static string Blank(string s) => string.IsNullOrWhiteSpace(s) ? "-" : s;
+        private static string OrDash(string s) => string.IsNullOrWhiteSpace(s) ? "-" : s;
     }
 
     private static HashVerdict MapVerdict(string verdict)
@@ -490,17 +490,17 @@ public sealed class HashReputationService
                 // scanning.
                 if (isCsv && colIndex == null)
                 {
-                    string[] first0 = SplitCsv(line);
-                    if (first0.Any(c => LooksLikeHashColumn(c)))
+                    string[] headerCells = SplitCsv(line);
+                    if (headerCells.Any(c => LooksLikeHashColumn(c)))
                     {
-                        colIndex = BuildColumnMap(first0);
+                        colIndex = BuildColumnMap(headerCells);
                         continue; // header consumed
                     }
                     colIndex = new Dictionary<string, int>(); // no recognizable header -> token scan fallback
                 }
 
                 string hash;
-                string verdict = defaultVerdict, source = "", family = "", first2 = "", last2 = today, notes = "";
+                string verdict = defaultVerdict, source = "", family = "", firstSeen = "", lastUpdated = today, notes = "";
 
                 // An empty map can also come from a header whose hash column was not recognized.
                 // The parse then falls to FirstHashToken, and all CSV columns except the hash are
@@ -513,8 +513,8 @@ public sealed class HashReputationService
                     verdict = Or(Col(cols, colIndex, "verdict"), defaultVerdict);
                     source = Col(cols, colIndex, "source");
                     family = Col(cols, colIndex, "family");
-                    first2 = Col(cols, colIndex, "first_seen");
-                    last2 = Or(Col(cols, colIndex, "last_updated"), today);
+                    firstSeen = Col(cols, colIndex, "first_seen");
+                    lastUpdated = Or(Col(cols, colIndex, "last_updated"), today);
                     notes = Col(cols, colIndex, "notes");
                 }
                 else
@@ -534,8 +534,8 @@ public sealed class HashReputationService
                 pVerdict.Value = verdict;
                 pSource.Value = NullIfEmpty(source);
                 pFamily.Value = NullIfEmpty(family);
-                pFirst.Value = NullIfEmpty(first2);
-                pLast.Value = NullIfEmpty(last2);
+                pFirst.Value = NullIfEmpty(firstSeen);
+                pLast.Value = NullIfEmpty(lastUpdated);
                 pNotes.Value = NullIfEmpty(notes);
                 // INSERT OR IGNORE returns 0 for a hash already present. Duplicates count as
                 // neither imported nor skipped, and the first row seen wins.
