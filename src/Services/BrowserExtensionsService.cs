@@ -317,13 +317,13 @@ public sealed class BrowserExtensionsService
     /// </summary>
     private static bool GetBool(JsonElement el, string prop) =>
         el.ValueKind == JsonValueKind.Object && el.TryGetProperty(prop, out var v) &&
-        (v.ValueKind == JsonValueKind.True || (v.ValueKind == JsonValueKind.False && false));
+        v.ValueKind == JsonValueKind.True;
 
     private static void AddArray(JsonElement el, string prop, List<string> into)
     {
         if (el.ValueKind != JsonValueKind.Object || !el.TryGetProperty(prop, out var arr) ||
             arr.ValueKind != JsonValueKind.Array) return;
         foreach (var x in arr.EnumerateArray())
-            if (x.ValueKind == JsonValueKind.String) { var s = x.GetString(); if (!string.IsNullOrEmpty(s)) into.Add(s!); }
+            if (x.ValueKind == JsonValueKind.String) { var s = x.GetString(); if (!string.IsNullOrEmpty(s)) into.Add(s); }
     }
 }

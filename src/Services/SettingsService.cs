@@ -10,7 +10,7 @@ public sealed class SettingsService
     /// Settings live in a per-user roaming folder, so every Windows account keeps its own copy.
     /// </summary>
     public static string DataFolder { get; } = Path.Combine(
-        System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "SysSignInspectorPro");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "SysSignInspectorPro");
 
     private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
 

@@ -118,7 +118,7 @@ public sealed class WindowsServicesService
             // Any state other than Running or Stop Pending, including Unknown from a failed
             // lookup, ends the wait.
             if (state != "Running" && state != "Stop Pending") break;
-            System.Threading.Thread.Sleep(250);
+            Thread.Sleep(250);
         }
         var r = Start(item);
         if (!r.ok) return (false, "Stopped, but could not start again: " + r.message);
