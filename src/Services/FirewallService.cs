@@ -216,9 +216,6 @@ public sealed class FirewallService
     public (bool ok, string message) DeleteRule(string ruleName) =>
         RunNetsh(BuildDeleteRuleArgs(ruleName));
 
-    /// <summary>RuleId is the rule name, so this is the same operation as DeleteRule.</summary>
-    public (bool ok, string message) DeleteRuleByName(string ruleId) => DeleteRule(ruleId);
-
     public (bool ok, string message) SetRuleEnabled(string ruleId, bool enable) =>
         RunNetsh($"advfirewall firewall set rule name={Quote(ruleId)} new enable={(enable ? "yes" : "no")}");
 

@@ -487,7 +487,7 @@ namespace SysSignInspectorPro.ViewModels
                 "This will permanently delete the firewall rule:\n\n" + r.RuleName + "\n\nThis cannot be undone. Continue?",
                 "Delete Rule")) return;
 
-            var (ok, message) = _fw.DeleteRuleByName(r.RuleId);
+            var (ok, message) = _fw.DeleteRule(r.RuleId);
             FwLog_Add(ok ? ("Deleted rule '" + r.RuleName + "'.") : ("Could not delete rule: " + message));
             if (ok) _ = LoadFirewallAsync();
         }
