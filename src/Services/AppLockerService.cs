@@ -31,7 +31,7 @@ public sealed class AppLockerService
         catch (Exception ex) { return (false, ex.Message); }
     }
 
-    public (bool Success, string Error) RemoveDenyExecuteAcl(string path)
+    public (bool Success, string Message) RemoveDenyExecuteAcl(string path)
     {
         try
         {

@@ -86,11 +86,11 @@ namespace SysSignInspectorPro.ViewModels;
                 entry.Notes = "Execution block removed.";
                 entry.RefreshStatus();
                 Log("AppLocker rule removed.");
-                Log($"Execution block removed for {entry.FileName}: {aclResult.Error}");
+                Log($"Execution block removed for {entry.FileName}: {aclResult.Message}");
             }
             else
             {
-                Log($"Could not fully remove execution block: {aclResult.Error}");
+                Log($"Could not fully remove execution block: {aclResult.Message}");
             }
             SaveTrustLists();
             RaiseTrustStats();
