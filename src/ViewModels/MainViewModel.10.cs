@@ -30,9 +30,9 @@ namespace SysSignInspectorPro.ViewModels
             // ---- Whitelist commands ----
             BulkWhitelistCommand = new RelayCommand(_ => BulkWhitelist(), _ => Processes.Count > 0);
             BulkBlocklistCommand = new RelayCommand(_ => BulkBlocklist(), _ => Processes.Count > 0);
-            SaveWhitelistTxtCommand = new RelayCommand(_ => this.SaveListTxt("whitelist", Whitelist.ToList()), _ => Whitelist.Count > 0);
+            SaveWhitelistTxtCommand = new RelayCommand(_ => SaveListTxt("whitelist", Whitelist.ToList()), _ => Whitelist.Count > 0);
             LoadWhitelistTxtCommand = new RelayCommand(_ => LoadWhitelistTxt(), null);
-            SaveBlocklistTxtCommand = new RelayCommand(_ => this.SaveListTxt("blocklist", Blocklist.ToList()), _ => Blocklist.Count > 0);
+            SaveBlocklistTxtCommand = new RelayCommand(_ => SaveListTxt("blocklist", Blocklist.ToList()), _ => Blocklist.Count > 0);
             LoadBlocklistTxtCommand = new RelayCommand(_ => LoadBlocklistTxt(), null);
             AddToWhitelistCommand = new RelayCommand(p => AddToWhitelist(ResolveRecord(p)), null);
             PickAndWhitelistCommand = new RelayCommand(_ => PickAndAddToWhitelist(), null);
@@ -44,7 +44,7 @@ namespace SysSignInspectorPro.ViewModels
                 OnCommandError);
             ReverifyAllWhitelistCommand = new AsyncRelayCommand(_ => ReverifyAllAsync(),
                 _ => Whitelist.Count > 0, OnCommandError);
-            ExportWhitelistCommand = new RelayCommand(_ => this.ExportList("whitelist", Whitelist.ToList()), _ => Whitelist.Count > 0);
+            ExportWhitelistCommand = new RelayCommand(_ => ExportList("whitelist", Whitelist.ToList()), _ => Whitelist.Count > 0);
             ImportWhitelistCommand = new RelayCommand(_ => ImportWhitelist(), null);
             ClearWhitelistCommand = new RelayCommand(_ => ClearWhitelist(), _ => Whitelist.Count > 0);
 
@@ -60,7 +60,7 @@ namespace SysSignInspectorPro.ViewModels
             UnblockExecutionCommand = new AsyncRelayCommand(p => UnblockExecutionAsync(ResolveEntry(p)), p => ResolveEntry(p)?.ExecutionBlocked == true, OnCommandError);
             BlockExecutionHashCommand = new AsyncRelayCommand(p => BlockExecutionHashAsync(p), p => !IsBlockProtected(ResolveBlockName(p)), OnCommandError);
             UnblockExecutionHashCommand = new AsyncRelayCommand(p => UnblockExecutionHashAsync(ResolveEntry(p)), p => ResolveEntry(p)?.HashBlocked == true, OnCommandError);
-            ExportBlocklistCommand = new RelayCommand(_ => this.ExportList("blocklist", Blocklist.ToList()), _ => Blocklist.Count > 0);
+            ExportBlocklistCommand = new RelayCommand(_ => ExportList("blocklist", Blocklist.ToList()), _ => Blocklist.Count > 0);
             ImportBlocklistCommand = new RelayCommand(_ => ImportBlocklist(), null);
             RecheckBlocklistCommand = new AsyncRelayCommand(_ => RecheckBlocklistAsync(),
                 _ => Blocklist.Count > 0, OnCommandError);
@@ -473,7 +473,7 @@ namespace SysSignInspectorPro.ViewModels
             {
                 try
                 {
-                    var img = SysSignInspectorPro.Helpers.NativeMethods.GetProcessImagePath(p.Id);
+                    var img = NativeMethods.GetProcessImagePath(p.Id);
                     if (img != null && paths.Contains(img)) running.Add(p);
                     else p.Dispose();
                 }

@@ -480,7 +480,7 @@ namespace SysSignInspectorPro.ViewModels {
             if (string.IsNullOrEmpty(entry.FullPath) || !File.Exists(entry.FullPath)) { Log("Cannot block execution: the file path is unavailable."); return; }
             if (!EnsureElevated("Blocking file execution")) return;
 
-            if (!Views.ConfirmDialog.Ask("Confirm Execution Block",
+            if (!ConfirmDialog.Ask("Confirm Execution Block",
                     "This will prevent Windows from running this file by denying the Read/Execute permission "
                     + "on it (and adding an AppLocker rule where supported). A copy already running is not closed. "
                     + "Blocking the wrong file may break an application or Windows component. Do you want to continue?",

@@ -10,7 +10,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using SysSignInspectorPro.Helpers;
-using Models = SysSignInspectorPro.Models;
 using SysSignInspectorPro.Models;
 using SysSignInspectorPro.Services;
 using SysSignInspectorPro.Views;
@@ -26,13 +25,13 @@ public sealed partial class MainViewModel : ObservableObject
     {
         get
         {
-            var visible = ProcessesView?.Cast<Models.ProcessRecord>().ToList();
+            var visible = ProcessesView?.Cast<ProcessRecord>().ToList();
             return visible is { Count: > 0 } && visible.All(r => r.PickSelected);
         }
         set
         {
             if (ProcessesView is null) return;
-            foreach (var record in ProcessesView.Cast<Models.ProcessRecord>())
+            foreach (var record in ProcessesView.Cast<ProcessRecord>())
                 record.PickSelected = value;
             // Each row's change already triggers RecomputeCheckedCount, but a notification is
             // still raised here for the case where no row actually changed.
@@ -65,10 +64,10 @@ public sealed partial class MainViewModel : ObservableObject
 
     private void OnProcessRecordChanged(object? sender, PropertyChangedEventArgs e)
     {
-        if (e.PropertyName == nameof(Models.ProcessRecord.PickSelected)) RecomputeCheckedCount();
+        if (e.PropertyName == nameof(ProcessRecord.PickSelected)) RecomputeCheckedCount();
     }
 
-    public Models.ProcessRecord? SelectedProcess
+    public ProcessRecord? SelectedProcess
     {
         get => _selectedProcess;
         set
@@ -287,7 +286,7 @@ public sealed partial class MainViewModel : ObservableObject
         set => Set(ref _fileToVerifyPath, value);
     }
 
-    public Models.ProcessRecord? VerifiedFile
+    public ProcessRecord? VerifiedFile
     {
         get => _verifiedFile;
         set => Set(ref _verifiedFile, value);
@@ -346,7 +345,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// and any other exception propagates to the caller after the finally block resets the scanning
     /// state.
     /// </summary>
-    private async Task RunScanAsync(string scanType, string startMessage, Func<List<Models.ProcessRecord>> collect)
+    private async Task RunScanAsync(string scanType, string startMessage, Func<List<ProcessRecord>> collect)
     {
         IsScanning = true;
         StatusText = "Scanning...";
@@ -455,7 +454,7 @@ public sealed partial class MainViewModel : ObservableObject
             // The newest scan is kept first, and the in-memory history is trimmed to 200 entries.
             // Append persists every summary regardless of the trim.
             History.Insert(0, summary);
-            if (History.Count > 200) while (History.Count > 200) History.RemoveAt(History.Count - 1);
+            while (History.Count > 200) History.RemoveAt(History.Count - 1);
             _historyService.Append(summary);
             SaveTrustLists();
             RaiseTrustStats();
@@ -534,7 +533,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// scan; the record is marked Error/Unknown instead. This also catches cancellation thrown by
     /// the hash computation, so that record is marked Error.
     /// </summary>
-    private async Task VerifyRecordAsync(Models.ProcessRecord record, CancellationToken token)
+    private async Task VerifyRecordAsync(ProcessRecord record, CancellationToken token)
     {
         try
         {
@@ -561,13 +560,13 @@ public sealed partial class MainViewModel : ObservableObject
                 }
                 else
                 {
-                    record.Signature = Models.SignatureStatus.Unknown;
+                    record.Signature = SignatureStatus.Unknown;
                     record.SignatureDetail = "Protected process / no executable path (access denied by Windows).";
                 }
             }
             else
             {
-                record.Signature = Models.SignatureStatus.Unknown;
+                record.Signature = SignatureStatus.Unknown;
                 record.SignatureDetail = "Skipped - signature verification disabled in scan options.";
             }
 
@@ -586,7 +585,7 @@ public sealed partial class MainViewModel : ObservableObject
         }
         catch
         {
-            record.Signature = Models.SignatureStatus.Error;
+            record.Signature = SignatureStatus.Error;
             record.Status = ThreatLevel.Unknown;
         }
     }
@@ -596,34 +595,34 @@ public sealed partial class MainViewModel : ObservableObject
     /// otherwise Secure. Invalid or Unsigned becomes Dangerous in a suspicious location, otherwise
     /// Warning. Any other signature state is Unknown.
     /// </summary>
-    private static ThreatLevel DeriveStatus(Models.ProcessRecord record)
+    private static ThreatLevel DeriveStatus(ProcessRecord record)
     {
         if (!record.HasPath) return ThreatLevel.Unknown;
         return record.Signature switch
         {
-            Models.SignatureStatus.Valid => record.Location == LocationStatus.Suspicious ? ThreatLevel.Warning : ThreatLevel.Secure,
-            Models.SignatureStatus.Invalid or Models.SignatureStatus.Unsigned =>
+            SignatureStatus.Valid => record.Location == LocationStatus.Suspicious ? ThreatLevel.Warning : ThreatLevel.Secure,
+            SignatureStatus.Invalid or SignatureStatus.Unsigned =>
                 record.Location == LocationStatus.Suspicious ? ThreatLevel.Dangerous : ThreatLevel.Warning,
             _ => ThreatLevel.Unknown
         };
     }
 
-    private static ReputationStatus DeriveReputation(Models.ProcessRecord record) => record.Status switch
+    private static ReputationStatus DeriveReputation(ProcessRecord record) => record.Status switch
     {
         ThreatLevel.Secure => ReputationStatus.Clean,
         ThreatLevel.Dangerous => ReputationStatus.Suspicious,
         _ => ReputationStatus.Unknown
     };
 
-    private List<Models.ProcessRecord> FilteredRecords() =>
-        ProcessesView.Cast<Models.ProcessRecord>().ToList();
+    private List<ProcessRecord> FilteredRecords() =>
+        ProcessesView.Cast<ProcessRecord>().ToList();
 
     private void UpdateShowingText()
     {
         var total = Processes.Count;
         var shown = ProcessesView.Cast<object>().Count();
 
-        var parts = new System.Collections.Generic.List<string>();
+        var parts = new List<string>();
         if (SelectedFilter != "All processes") parts.Add("Filter: " + SelectedFilter);
         if (HasSearchText) parts.Add("Search: \"" + SearchText.Trim() + "\"");
 
@@ -662,14 +661,14 @@ public sealed partial class MainViewModel : ObservableObject
         TotalScanned = Processes.Count;
         BlocklistedFoundCount = Processes.Count(r => r.IsBlocklisted);
         WhitelistedFoundCount = Processes.Count(r => r.IsWhitelisted && !r.IsBlocklisted);
-        ValidCount = Processes.Count(r => !IsTrustListed(r) && r.Signature == Models.SignatureStatus.Valid);
-        InvalidCount = Processes.Count(r => !IsTrustListed(r) && r.Signature == Models.SignatureStatus.Invalid);
-        UnsignedCount = Processes.Count(r => !IsTrustListed(r) && r.Signature == Models.SignatureStatus.Unsigned);
+        ValidCount = Processes.Count(r => !IsTrustListed(r) && r.Signature == SignatureStatus.Valid);
+        InvalidCount = Processes.Count(r => !IsTrustListed(r) && r.Signature == SignatureStatus.Invalid);
+        UnsignedCount = Processes.Count(r => !IsTrustListed(r) && r.Signature == SignatureStatus.Unsigned);
         CouldNotVerifyCount = Processes.Count(r => !IsTrustListed(r) && r.IsCouldNotVerify);
         SuspiciousCount = Processes.Count(r => r.Location == LocationStatus.Suspicious);
         // Critical covers critical records that are not validly signed or that sit in a suspicious
         // location.
-        CriticalWarningCount = Processes.Count(r => r.IsCritical && (r.Signature != Models.SignatureStatus.Valid || r.Location == LocationStatus.Suspicious));
+        CriticalWarningCount = Processes.Count(r => r.IsCritical && (r.Signature != SignatureStatus.Valid || r.Location == LocationStatus.Suspicious));
         HashChangedCount = Processes.Count(r => r.HashChanged);
         NeedsReviewCount = Processes.Count(r => r.NeedsReview);
         BlockedCount = Processes.Count(r => r.IsBlocked);
@@ -686,8 +685,8 @@ public sealed partial class MainViewModel : ObservableObject
             if (records.Count > 0) return records;
             // If no running instance is visible, the file on disk is checked instead, so the
             // result always has exactly one or more rows.
-            var path = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "System32", "winlogon.exe");
-            return new List<Models.ProcessRecord> { _collector.BuildRecordFromFile(path) };
+            var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "System32", "winlogon.exe");
+            return new List<ProcessRecord> { _collector.BuildRecordFromFile(path) };
         });
     }
 }

@@ -401,7 +401,7 @@ public void RecordHistory(string module, string scanType, int itemsScanned, int 
         StatusText = "Error: " + ex.Message;
     }
 
-    private void OnSettingsChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    private void OnSettingsChanged(object? sender, PropertyChangedEventArgs e)
     {
         // Settings are saved on every property change; only StartWithWindows also changes the
         // startup registration.
@@ -506,15 +506,15 @@ public void RecordHistory(string module, string scanType, int itemsScanned, int 
         OnPropertyChanged(nameof(DriverFormulaText)); OnPropertyChanged(nameof(DriverSummaryText)); OnPropertyChanged(nameof(DriverCountsMatch));
     }
 
-    public System.Windows.Input.ICommand RunDriverAuditCommand { get; private set; } = null!;
-    public System.Windows.Input.ICommand DriverFilterCardCommand { get; private set; } = null!;
-    public System.Windows.Input.ICommand DriverWhitelistCommand { get; private set; } = null!;
-    public System.Windows.Input.ICommand DriverBlocklistCommand { get; private set; } = null!;
-    public System.Windows.Input.ICommand DriverOpenLocationCommand { get; private set; } = null!;
-    public System.Windows.Input.ICommand DriverCopyHashCommand { get; private set; } = null!;
-    public System.Windows.Input.ICommand DriverExportDetailsCommand { get; private set; } = null!;
-    public System.Windows.Input.ICommand DriverExportAllCommand { get; private set; } = null!;
-    public System.Windows.Input.ICommand DriverExportFilteredCommand { get; private set; } = null!;
+    public ICommand RunDriverAuditCommand { get; private set; } = null!;
+    public ICommand DriverFilterCardCommand { get; private set; } = null!;
+    public ICommand DriverWhitelistCommand { get; private set; } = null!;
+    public ICommand DriverBlocklistCommand { get; private set; } = null!;
+    public ICommand DriverOpenLocationCommand { get; private set; } = null!;
+    public ICommand DriverCopyHashCommand { get; private set; } = null!;
+    public ICommand DriverExportDetailsCommand { get; private set; } = null!;
+    public ICommand DriverExportAllCommand { get; private set; } = null!;
+    public ICommand DriverExportFilteredCommand { get; private set; } = null!;
 
     private void InitializeDriverAudit()
     {

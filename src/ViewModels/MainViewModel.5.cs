@@ -49,10 +49,10 @@ public sealed partial class MainViewModel : ObservableObject
         string line = $"[{DateTime.Now:HH:mm:ss}] {message}";
         // Adds directly on the UI thread. From other threads it blocks on Invoke until the line is
         // added. With no application, nothing is added to the list, though Log still runs.
-        if (System.Windows.Application.Current?.Dispatcher.CheckAccess() == true)
+        if (Application.Current?.Dispatcher.CheckAccess() == true)
             FwLog.Add(line);
         else
-            System.Windows.Application.Current?.Dispatcher.Invoke(() => FwLog.Add(line));
+            Application.Current?.Dispatcher.Invoke(() => FwLog.Add(line));
         Log("Firewall: " + message);
     }
     private static string SafeFileName(string name)
@@ -397,7 +397,7 @@ public sealed partial class MainViewModel : ObservableObject
         HashScanProgress = 0; HashScanIndeterminate = true;
         HashScanProgressText = "Building database from SQL dump...";
         HashRepLog_Add("Building database from SQL dump...");
-        var disp = System.Windows.Application.Current?.Dispatcher;
+        var disp = Application.Current?.Dispatcher;
         HashReputationService.ImportResult result;
         try
         {

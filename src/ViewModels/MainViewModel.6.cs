@@ -20,7 +20,7 @@ public sealed partial class MainViewModel : ObservableObject
     // ---- Hash reputation  ----------
 
     private async Task RunHashScanAsync(string mode, string label,
-        Func<System.Threading.CancellationToken, IEnumerable<(string Path, int Pid, string Process)>> source)
+        Func<CancellationToken, IEnumerable<(string Path, int Pid, string Process)>> source)
     {
         var dbPath = Settings.HashDatabasePath;
         if (string.IsNullOrWhiteSpace(dbPath) || !File.Exists(dbPath))
@@ -34,9 +34,9 @@ public sealed partial class MainViewModel : ObservableObject
         }
         // A new token source is made for every scan; it is disposed and cleared at the end, so the
         // stop command only sees a live source while a scan runs.
-        _hashScanCts = new System.Threading.CancellationTokenSource();
+        _hashScanCts = new CancellationTokenSource();
         var token = _hashScanCts.Token;
-        var sw = System.Diagnostics.Stopwatch.StartNew();
+        var sw = Stopwatch.StartNew();
         HashActiveScanMode = mode;
         HashScanning = true;
         HashResults.Clear();
@@ -169,7 +169,7 @@ public sealed partial class MainViewModel : ObservableObject
 
     // *.exe only, capped.
     private static IEnumerable<string> EnumerateExecutables(IEnumerable<string> roots, int cap,
-        System.Threading.CancellationToken token)
+        CancellationToken token)
     {
         int count = 0;
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);

@@ -290,7 +290,7 @@ public sealed partial class MainViewModel : ObservableObject
         if (!EnsureElevated($"Stopping the service '{i.ServiceName}'")) return;
 
         // Only the service name is filled in, so Stop must look the service up by name.
-        var (ok, msg) = _servicesSvc.Stop(new SysSignInspectorPro.Models.ServiceItem { Name = i.ServiceName });
+        var (ok, msg) = _servicesSvc.Stop(new ServiceItem { Name = i.ServiceName });
         Log(ok ? $"Stopped remote tool service '{i.ServiceName}'." : $"Stop service failed: {msg}");
         MessageBox.Show(msg, "Stop remote tool", MessageBoxButton.OK, ok ? MessageBoxImage.Information : MessageBoxImage.Warning);
         if (ok) _ = LoadAuditAsync();
@@ -364,7 +364,7 @@ public sealed partial class MainViewModel : ObservableObject
     private async Task LoadScheduledTasksAsync(bool record = false)
     {
         ScheduledTasksLoading = true;
-        var sw = System.Diagnostics.Stopwatch.StartNew();
+        var sw = Stopwatch.StartNew();
         // The list is cleared before the await. The counts stay at zero until the enumeration
         // returns.
         ScheduledTaskItems.Clear();
