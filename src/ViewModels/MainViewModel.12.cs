@@ -146,7 +146,7 @@ namespace SysSignInspectorPro.ViewModels;
                 entry.Notes = WdacEnforce
                     ? "Blocked by hash (WDAC enforce)."
                     : "Tracked by hash (WDAC audit - not blocking yet).";
-                Log("WDAC: " + result.Error);
+                Log("WDAC: " + result.Message);
                 // Only offered in enforce mode, since audit mode blocks nothing and closing the
                 // program would gain nothing.
                 if (WdacEnforce) OfferToCloseRunning(entry.FullPath, entry.FileName);
@@ -154,8 +154,8 @@ namespace SysSignInspectorPro.ViewModels;
             else
             {
                 entry.HashBlocked = false;
-                entry.Notes = "WDAC hash block FAILED: " + result.Error;
-                Log("WDAC hash block FAILED: " + result.Error);
+                entry.Notes = "WDAC hash block FAILED: " + result.Message;
+                Log("WDAC hash block FAILED: " + result.Message);
             }
             SaveTrustLists();
             RaiseTrustStats();
@@ -173,12 +173,12 @@ namespace SysSignInspectorPro.ViewModels;
             if (result.Success)
             {
                 entry.Notes = "Hash block removed (WDAC).";
-                Log("WDAC: " + result.Error);
+                Log("WDAC: " + result.Message);
             }
             else
             {
                 entry.HashBlocked = true;
-                Log("Could not remove hash block: " + result.Error);
+                Log("Could not remove hash block: " + result.Message);
             }
             SaveTrustLists();
             RaiseTrustStats();
@@ -188,7 +188,7 @@ namespace SysSignInspectorPro.ViewModels;
         /// <summary>
         /// (Re)generate + deploy the WDAC policy from everything currently hash-blocked.
         /// </summary>
-        private Task<(bool Success, string Error)> SyncWdacAsync()
+        private Task<(bool Success, string Message)> SyncWdacAsync()
         {
             // The whole policy is rebuilt from the current blocklist on every call, not patched
             // per file. Entries with no path are skipped because the hash is computed from the
@@ -207,7 +207,7 @@ namespace SysSignInspectorPro.ViewModels;
             if (Blocklist.All(e => !e.HashBlocked)) return;
             if (!EnsureElevated("Updating the WDAC policy")) return;
             var result = await SyncWdacAsync();
-            Log(result.Success ? "WDAC: " + result.Error : "WDAC update failed: " + result.Error);
+            Log(result.Success ? "WDAC: " + result.Message : "WDAC update failed: " + result.Message);
         }
 
         // --- Blocklist recheck: verify real state against OS rules/ACLs -----------
@@ -281,14 +281,14 @@ namespace SysSignInspectorPro.ViewModels;
         {
             if (IsElevatedMode) return true;
             Log("Administrator privileges required for this action.");
-            var result = System.Windows.MessageBox.Show(
+            var result = MessageBox.Show(
                 $"{actionDescription} requires administrator privileges.\n\n" +
                 "Do you want to restart SysSign Inspector Pro as Administrator now?",
                 "Administrator privileges required",
-                System.Windows.MessageBoxButton.YesNo,
-                System.Windows.MessageBoxImage.Warning);
+                MessageBoxButton.YesNo,
+                MessageBoxImage.Warning);
 
-            if (result == System.Windows.MessageBoxResult.Yes)
+            if (result == MessageBoxResult.Yes)
             {
                 try
                 {
@@ -297,7 +297,7 @@ namespace SysSignInspectorPro.ViewModels;
                     // Release the single-instance mutex/pipe BEFORE starting the
                     // elevated copy - otherwise the new process sees this (still
                     // running) instance, gets refused and dies immediately.
-                    (System.Windows.Application.Current as App)?.ReleaseSingleInstanceLock();
+                    (Application.Current as App)?.ReleaseSingleInstanceLock();
                     Process.Start(new ProcessStartInfo(exePath)
                     {
                         UseShellExecute = true,
@@ -306,16 +306,16 @@ namespace SysSignInspectorPro.ViewModels;
                     // Set before Shutdown so the app can tell a requested exit apart from other
                     // shutdown paths.
                     App.ExitRequested = true;
-                    System.Windows.Application.Current.Shutdown();
+                    Application.Current.Shutdown();
                 }
-                catch (System.ComponentModel.Win32Exception)
+                catch (Win32Exception)
                 {
-                    (System.Windows.Application.Current as App)?.RetakeSingleInstanceLock();
+                    (Application.Current as App)?.RetakeSingleInstanceLock();
                     Log("Elevation cancelled - the action was not performed.");
                 }
                 catch (Exception ex)
                 {
-                    (System.Windows.Application.Current as App)?.RetakeSingleInstanceLock();
+                    (Application.Current as App)?.RetakeSingleInstanceLock();
                     Log("Could not restart elevated: " + ex.Message);
                 }
             }
@@ -372,7 +372,7 @@ namespace SysSignInspectorPro.ViewModels;
         private async Task LoadWmiAsync(bool record = false)
         {
             WmiLoading = true;
-            var sw = System.Diagnostics.Stopwatch.StartNew();
+            var sw = Stopwatch.StartNew();
             // The list is emptied and the counters are raised before the scan, so the UI does not
             // show old counts while loading.
             WmiItems.Clear(); RaiseWmiCounts();

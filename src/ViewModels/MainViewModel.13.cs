@@ -113,8 +113,6 @@ public sealed partial class MainViewModel : ObservableObject
 
     private static bool IsNsrlSchemaFile(string f) => Path.GetFileName(f).ToLowerInvariant().Contains("schema");
 
-    private static bool Ic(string? v, string q) => !string.IsNullOrEmpty(v) && v.Contains(q, StringComparison.OrdinalIgnoreCase);
-
     private void CopyTaskCommand(object? p)
     {
         // An explicit row argument wins over the current selection; if both are null, a null value

@@ -197,7 +197,7 @@ public sealed partial class MainViewModel
 
         // The filter keys must match the UI's option strings exactly. Any unknown or null value
         // shows everything.
-        bool c = SelectedDriverFilter switch
+        bool passedCategory = SelectedDriverFilter switch
         {
             "Signed" => d.Signature == SignatureStatus.Valid,
             "Secure" => d.Status == DriverAuditStatus.Secure,
@@ -209,7 +209,7 @@ public sealed partial class MainViewModel
             "Critical" => d.Risk == DriverRiskLevel.Critical,
             _ => true
         };
-        if (!c) return false;
+        if (!passedCategory) return false;
 
         // The search is applied after the category filter. A blank or whitespace-only query
         // matches all rows.
@@ -240,8 +240,8 @@ public sealed partial class MainViewModel
         // Trust entries are keyed by SHA256, so a driver without a hash cannot be recorded.
         if (string.IsNullOrEmpty(d.Sha256))
         {
-            System.Windows.MessageBox.Show("This driver has no SHA256 hash (file missing or hashing disabled), so it cannot be whitelisted.",
-                "Add to Whitelist", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
+            MessageBox.Show("This driver has no SHA256 hash (file missing or hashing disabled), so it cannot be whitelisted.",
+                "Add to Whitelist", MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
         // Prevents duplicate keys in the hash index.
@@ -249,14 +249,14 @@ public sealed partial class MainViewModel
 
         // A non-empty warning also switches the dialog icon to Warning further down.
         string warn = d.Signature != SignatureStatus.Valid ? "\n\nWARNING: this driver is NOT validly signed." : "";
-        if (System.Windows.MessageBox.Show($"Trust this driver (whitelist by SHA256)?\n\n{d.Name}\n{d.PathDisplay}{warn}",
-                "Add to Whitelist", System.Windows.MessageBoxButton.YesNo,
-                warn.Length > 0 ? System.Windows.MessageBoxImage.Warning : System.Windows.MessageBoxImage.Question)
-            != System.Windows.MessageBoxResult.Yes) return;
+        if (MessageBox.Show($"Trust this driver (whitelist by SHA256)?\n\n{d.Name}\n{d.PathDisplay}{warn}",
+                "Add to Whitelist", MessageBoxButton.YesNo,
+                warn.Length > 0 ? MessageBoxImage.Warning : MessageBoxImage.Question)
+            != MessageBoxResult.Yes) return;
 
         Whitelist.Add(new WhitelistEntry
         {
-            Sha256 = d.Sha256!,
+            Sha256 = d.Sha256,
             FileName = d.Name,
             FullPath = d.Path ?? "",
             Publisher = d.Publisher,
@@ -281,20 +281,20 @@ public sealed partial class MainViewModel
         if (d == null) { DriverLog("Select a driver first."); return; }
         if (string.IsNullOrEmpty(d.Sha256))
         {
-            System.Windows.MessageBox.Show("This driver has no SHA256 hash, so it cannot be blocklisted by hash.",
-                "Add to Blocklist", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
+            MessageBox.Show("This driver has no SHA256 hash, so it cannot be blocklisted by hash.",
+                "Add to Blocklist", MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
         if (_blByHash.ContainsKey(d.Sha256)) { DriverLog(d.Name + " already blocklisted."); return; }
 
-        if (System.Windows.MessageBox.Show($"Mark this driver as untrusted (blocklist by SHA256)?\n\n{d.Name}\n{d.PathDisplay}\n\n" +
+        if (MessageBox.Show($"Mark this driver as untrusted (blocklist by SHA256)?\n\n{d.Name}\n{d.PathDisplay}\n\n" +
                 "This only records the hash inside SysSign Inspector Pro. The driver is NOT unloaded, deleted or disabled.",
-                "Add to Blocklist", System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Warning)
-            != System.Windows.MessageBoxResult.Yes) return;
+                "Add to Blocklist", MessageBoxButton.YesNo, MessageBoxImage.Warning)
+            != MessageBoxResult.Yes) return;
 
         var entry = new BlocklistEntry
         {
-            Sha256 = d.Sha256!,
+            Sha256 = d.Sha256,
             FileName = d.Name,
             FullPath = d.Path ?? "",
             Publisher = d.Publisher,
@@ -318,8 +318,8 @@ public sealed partial class MainViewModel
         // Re-checks the disk at call time, because the file may have gone since the audit.
         if (d?.HasPath != true || !File.Exists(d.Path))
         {
-            System.Windows.MessageBox.Show("The driver file is not available on disk, so its location cannot be opened.",
-                "Open File Location", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
+            MessageBox.Show("The driver file is not available on disk, so its location cannot be opened.",
+                "Open File Location", MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
         // "/select," opens Explorer with the file highlighted. The quotes keep paths that contain
@@ -333,7 +333,7 @@ public sealed partial class MainViewModel
         if (string.IsNullOrEmpty(d?.Sha256)) { DriverLog("No hash to copy."); return; }
         // Clipboard access can throw when another process holds the clipboard open, so the error
         // is logged instead of crashing.
-        try { System.Windows.Clipboard.SetText(d.Sha256); DriverLog("SHA256 of " + d.Name + " copied."); }
+        try { Clipboard.SetText(d.Sha256); DriverLog("SHA256 of " + d.Name + " copied."); }
         catch (Exception ex) { DriverLog("Clipboard error: " + ex.Message); }
     }
 
@@ -411,8 +411,8 @@ public sealed partial class MainViewModel
         // DriverTimeline is bound to the UI, so additions must happen on the dispatcher thread.
         // Calls from workers are marshalled synchronously. If no Application exists, the message
         // is dropped.
-        if (System.Windows.Application.Current?.Dispatcher.CheckAccess() == true) DriverTimeline.Add(line);
-        else System.Windows.Application.Current?.Dispatcher.Invoke(() => DriverTimeline.Add(line));
+        if (Application.Current?.Dispatcher.CheckAccess() == true) DriverTimeline.Add(line);
+        else Application.Current?.Dispatcher.Invoke(() => DriverTimeline.Add(line));
     }
 
     // ===================================================================
@@ -556,7 +556,7 @@ public sealed partial class MainViewModel
             case "High Risk": if (e.Risk != ServiceRisk.High) return false; break;
         }
         var q = ExtSearch.Trim();
-        return q.Length == 0 || Ic(e.Name, q) || Ic(e.Publisher, q) || Ic(e.ExtensionId, q) || Ic(e.PermissionsText, q);
+        return q.Length == 0 || Contains(e.Name, q) || Contains(e.Publisher, q) || Contains(e.ExtensionId, q) || Contains(e.PermissionsText, q);
     }
 
     /// <summary>

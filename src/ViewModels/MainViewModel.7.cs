@@ -358,7 +358,7 @@ public sealed partial class MainViewModel
                 // (about 8 seconds at the 4-second interval); on the third sighting tries is 2 and
                 // it falls through, logging "after 3 attempts".
                 var tries = _rtPending.TryGetValue(key, out var t) ? t : 0;
-                if (tries < 2) { _rtPending[key] = tries + 1; continue; }
+                if (tries < CouldNotVerifyMaxRetries) { _rtPending[key] = tries + 1; continue; }
                 RtLog($"{r.Name} (PID {r.Pid}) still could not be verified after {tries + 1} attempts.");
             }
 
@@ -371,10 +371,10 @@ public sealed partial class MainViewModel
             // An empty hash is never looked up, so a file whose hash could not be computed can
             // never be treated as whitelisted.
             if (!string.IsNullOrEmpty(r.Sha256) && _wlByHash.ContainsKey(r.Sha256)) continue; // trusted
-            var unsigEqual = RtWatchUnsigned && r.Signature == SignatureStatus.Unsigned;
-            var invalidEqual = RtWatchInvalid && r.Signature == SignatureStatus.Invalid;
-            var cnvEqual = RtWatchCouldNotVerify && r.IsCouldNotVerify;
-            if (unsigEqual || invalidEqual || cnvEqual) hits.Add(r);
+            var matchesUnsigned = RtWatchUnsigned && r.Signature == SignatureStatus.Unsigned;
+            var matchesInvalid = RtWatchInvalid && r.Signature == SignatureStatus.Invalid;
+            var matchesCouldNotVerify = RtWatchCouldNotVerify && r.IsCouldNotVerify;
+            if (matchesUnsigned || matchesInvalid || matchesCouldNotVerify) hits.Add(r);
         }
         return hits;
     }

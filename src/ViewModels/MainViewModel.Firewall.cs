@@ -29,7 +29,7 @@ namespace SysSignInspectorPro.ViewModels
             // filter also applies there.
             FirewallRulesView = CollectionViewSource.GetDefaultView(FirewallRules);
             FirewallRulesView.Filter = FirewallFilter;
-            ((System.Collections.Specialized.INotifyCollectionChanged)FirewallRulesView).CollectionChanged += (_, __) =>
+            FirewallRulesView.CollectionChanged += (_, __) =>
             {
                 OnPropertyChanged(nameof(FilteredFwCount));
                 OnPropertyChanged(nameof(FwResultText));
@@ -197,7 +197,7 @@ namespace SysSignInspectorPro.ViewModels
                 case "Recent Changes":
                     // The comparison is exact and case-sensitive, so only rules whose CreatedBy
                     // equals this string show here.
-                    if (r.CreatedBy != "SysSign Inspector Pro") return false;
+                    if (r.CreatedBy != FirewallService.OwnCreator) return false;
                     break;
             }
 
@@ -334,15 +334,15 @@ namespace SysSignInspectorPro.ViewModels
             var thirdParty = await Task.Run(() => _fw.GetThirdPartyFirewalls());
             // With no third-party firewall reported, the message falls back to naming Group Policy
             // as a possible cause.
-            var thirdPartySuffix = thirdParty.Count > 0 ? string.Join(", ", thirdParty) : null;
-            var explanation = thirdPartySuffix != null
-                ? $"Windows Defender Firewall is being managed by another security product: {thirdPartySuffix}.\n\n" +
-                  $"To {(turnOn ? "enable" : "disable")} the firewall you must do it from {thirdPartySuffix} " +
+            var thirdPartyNames = thirdParty.Count > 0 ? string.Join(", ", thirdParty) : null;
+            var explanation = thirdPartyNames != null
+                ? $"Windows Defender Firewall is being managed by another security product: {thirdPartyNames}.\n\n" +
+                  $"To {(turnOn ? "enable" : "disable")} the firewall you must do it from {thirdPartyNames} " +
                   $"(or uninstall/turn it off so Windows Defender Firewall takes over)."
                 : "The firewall state was not changed. It may be enforced by Group Policy or another security product. " +
                   "Try changing it from Windows Security.";
             FwLog_Add("Windows Firewall did not turn " + (turnOn ? "ON" : "OFF") + ". " +
-                (thirdPartySuffix != null ? "Managed by: " + thirdPartySuffix + "." : "Possibly enforced by Group Policy."));
+                (thirdPartyNames != null ? "Managed by: " + thirdPartyNames + "." : "Possibly enforced by Group Policy."));
             MessageBox.Show(explanation, "Firewall is managed elsewhere", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
 

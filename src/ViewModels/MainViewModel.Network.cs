@@ -454,13 +454,13 @@ public sealed partial class MainViewModel
 
     private void UpdateNetworkShowing()
     {
-        int shown = Connections.Count;
+        int total = Connections.Count;
         // Counting the view runs the filter predicate over every row, so this costs a full filter
         // pass.
         int filtered = ConnectionsView?.Cast<object>().Count() ?? 0;
-        NetworkShowingText = shown == 0 ? "No connections yet."
-            : filtered == shown ? $"Showing {shown} connections"
-            : $"Showing {filtered} of {shown} connections";
+        NetworkShowingText = total == 0 ? "No connections yet."
+            : filtered == total ? $"Showing {total} connections"
+            : $"Showing {filtered} of {total} connections";
     }
 
     private bool NetworkFilterPredicate(object obj)
@@ -484,12 +484,12 @@ public sealed partial class MainViewModel
         if (string.IsNullOrWhiteSpace(NetworkSearchText)) return true;
         string q = NetworkSearchText.Trim();
         // PID and port matches are substring matches, so "80" also matches 8080 and PID 1804.
-        return Ic(c.ProcessName, q)
+        return Contains(c.ProcessName, q)
             || c.Pid.ToString().Contains(q)
-            || Ic(c.RemoteAddress, q)
-            || Ic(c.LocalAddress, q)
+            || Contains(c.RemoteAddress, q)
+            || Contains(c.LocalAddress, q)
             || c.Port.ToString().Contains(q)
-            || Ic(c.Protocol, q);
+            || Contains(c.Protocol, q);
     }
 
     private void TerminateProcess(NetworkConnection c)

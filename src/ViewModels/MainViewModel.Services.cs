@@ -39,10 +39,10 @@ public sealed partial class MainViewModel
             return (StartupRisk.Suspicious, "The task's target executable does not exist.");
 
         bool userPath = item.ActionPath != null && (
-            item.ActionPath.Contains("\\appdata\\", System.StringComparison.OrdinalIgnoreCase) ||
-            item.ActionPath.Contains("\\temp\\", System.StringComparison.OrdinalIgnoreCase) ||
-            item.ActionPath.Contains("\\downloads\\", System.StringComparison.OrdinalIgnoreCase) ||
-            item.ActionPath.Contains("\\users\\", System.StringComparison.OrdinalIgnoreCase));
+            item.ActionPath.Contains("\\appdata\\", StringComparison.OrdinalIgnoreCase) ||
+            item.ActionPath.Contains("\\temp\\", StringComparison.OrdinalIgnoreCase) ||
+            item.ActionPath.Contains("\\downloads\\", StringComparison.OrdinalIgnoreCase) ||
+            item.ActionPath.Contains("\\users\\", StringComparison.OrdinalIgnoreCase));
 
         bool suspiciousLoc = item.Location == LocationStatus.Suspicious || userPath;
         bool unknownPublisher = item.Publisher is "Unknown" or "-" or "";
@@ -104,7 +104,7 @@ public sealed partial class MainViewModel
             Log($"Could not change task '{item.Name}': {message}");
             // Elevation is offered only when the failure text mentions "administrator". Any other
             // failure is shown as a warning instead.
-            if (!IsElevatedMode && message.Contains("administrator", System.StringComparison.OrdinalIgnoreCase))
+            if (!IsElevatedMode && message.Contains("administrator", StringComparison.OrdinalIgnoreCase))
                 EnsureElevated($"Changing the scheduled task '{item.Name}'");
             else
                 MessageBox.Show(message, "Scheduled Tasks", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -116,7 +116,7 @@ public sealed partial class MainViewModel
         // UseShellExecute is needed because a .msc file is opened through its file association,
         // not run as an executable.
         try { Process.Start(new ProcessStartInfo("taskschd.msc") { UseShellExecute = true }); }
-        catch (System.Exception ex) { Log($"Could not open Task Scheduler: {ex.Message}"); }
+        catch (Exception ex) { Log($"Could not open Task Scheduler: {ex.Message}"); }
     }
 
     private void OpenTaskFileLocation(ScheduledTaskItem item)
@@ -129,7 +129,7 @@ public sealed partial class MainViewModel
                 Process.Start(new ProcessStartInfo("explorer.exe", $"/select,\"{item.ActionPath}\"") { UseShellExecute = true });
             else Log("The task's target file does not exist on disk.");
         }
-        catch (System.Exception ex) { Log($"Could not open file location: {ex.Message}"); }
+        catch (Exception ex) { Log($"Could not open file location: {ex.Message}"); }
     }
 
     private void TrustScheduledTask(ScheduledTaskItem item, bool toWhitelist)
@@ -166,7 +166,7 @@ public sealed partial class MainViewModel
     /// </summary>
     public int ServicesTotal => ServiceItems.Count;
     public int ServicesRunning => ServiceItems.Count(s => s.IsRunning);
-    public int ServicesAutomatic => ServiceItems.Count(s => s.StartMode.Equals("Auto", System.StringComparison.OrdinalIgnoreCase));
+    public int ServicesAutomatic => ServiceItems.Count(s => s.StartMode.Equals("Auto", StringComparison.OrdinalIgnoreCase));
     public int ServicesDisabled => ServiceItems.Count(s => s.IsDisabled);
     public int ServicesSuspicious => ServiceItems.Count(s => s.Risk == ServiceRisk.High);
     public int ServicesUnsigned => ServiceItems.Count(s => !s.Signed);
@@ -216,10 +216,10 @@ public sealed partial class MainViewModel
     /// </summary>
     private ServiceItem Resolve(object p) => p as ServiceItem ?? SelectedService;
 
-    private async System.Threading.Tasks.Task LoadServicesAsync(bool record = false)
+    private async Task LoadServicesAsync(bool record = false)
     {
         ServicesLoading = true;
-        var sw = System.Diagnostics.Stopwatch.StartNew();
+        var sw = Stopwatch.StartNew();
         // The list is cleared before the await, so the grid and counts show empty while loading.
         ServiceItems.Clear();
         RaiseServicesCounts();
@@ -229,14 +229,14 @@ public sealed partial class MainViewModel
         {
             // Enumeration, signature checks and hashing run on a worker thread. ServiceItems is
             // filled only after the await, back on the calling context.
-            items = await System.Threading.Tasks.Task.Run(() =>
+            items = await Task.Run(() =>
             {
                 var list = _servicesSvc.Enumerate();
                 foreach (var s in list) EnrichService(s);
                 return list;
             });
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             Log($"Could not read services: {ex.Message}");
             // When enumeration fails, the load finishes with an empty list, and a manual refresh
@@ -254,7 +254,7 @@ public sealed partial class MainViewModel
                 sw.Elapsed.TotalSeconds);
         // CanExecute of Refresh depends on ServicesLoading, so WPF is asked to requery it now that
         // loading has ended.
-        System.Windows.Input.CommandManager.InvalidateRequerySuggested();
+        CommandManager.InvalidateRequerySuggested();
     }
 
     private void RaiseServicesCounts()
@@ -309,21 +309,21 @@ public sealed partial class MainViewModel
         var exe = item.ExePath == null ? "" : System.IO.Path.GetFileName(item.ExePath).ToLowerInvariant();
         bool signed = item.Signature == SignatureStatus.Valid;
         // This is a substring match on the publisher text, not a certificate check.
-        bool microsoft = item.Publisher.Contains("Microsoft", System.StringComparison.OrdinalIgnoreCase);
+        bool microsoft = item.Publisher.Contains("Microsoft", StringComparison.OrdinalIgnoreCase);
 
         // These binaries are rated High before any signature check.
         bool lolbin = exe is "powershell.exe" or "pwsh.exe" or "cmd.exe" or "wscript.exe" or "cscript.exe" or "mshta.exe" or "rundll32.exe" or "regsvr32.exe";
         bool unknownPublisher = item.Publisher == "Unknown" || item.Publisher == "-" || item.Publisher == "";
         bool userPath = item.ExePath != null && (
-            item.ExePath.Contains("\\appdata\\", System.StringComparison.OrdinalIgnoreCase) ||
-            item.ExePath.Contains("\\temp\\", System.StringComparison.OrdinalIgnoreCase) ||
-            item.ExePath.Contains("\\downloads\\", System.StringComparison.OrdinalIgnoreCase) ||
-            item.ExePath.Contains("\\users\\", System.StringComparison.OrdinalIgnoreCase));
+            item.ExePath.Contains("\\appdata\\", StringComparison.OrdinalIgnoreCase) ||
+            item.ExePath.Contains("\\temp\\", StringComparison.OrdinalIgnoreCase) ||
+            item.ExePath.Contains("\\downloads\\", StringComparison.OrdinalIgnoreCase) ||
+            item.ExePath.Contains("\\users\\", StringComparison.OrdinalIgnoreCase));
         bool suspiciousLoc = item.Location == LocationStatus.Suspicious || userPath;
-        bool systemTempLocation = item.ExePath != null && (
-            item.ExePath.Contains("\\windows\\", System.StringComparison.OrdinalIgnoreCase) ||
-            item.ExePath.Contains("\\program files", System.StringComparison.OrdinalIgnoreCase));
-        bool systemAccount = item.Account.Equals("LocalSystem", System.StringComparison.OrdinalIgnoreCase);
+        bool trustedLocation = item.ExePath != null && (
+            item.ExePath.Contains("\\windows\\", StringComparison.OrdinalIgnoreCase) ||
+            item.ExePath.Contains("\\program files", StringComparison.OrdinalIgnoreCase));
+        bool systemAccount = item.Account.Equals("LocalSystem", StringComparison.OrdinalIgnoreCase);
         bool suspiciousName = HasSuspiciousServiceName(item.Name) || HasSuspiciousServiceName(item.DisplayName);
 
         if (lolbin) return (ServiceRisk.High, $"Service runs through {exe} (commonly abused for persistence).");
@@ -338,7 +338,7 @@ public sealed partial class MainViewModel
             if (suspiciousName) return (ServiceRisk.High, "Suspicious service name and not validly signed.");
             return (ServiceRisk.High, "Not validly signed.");
         }
-        if (microsoft && systemTempLocation) return (ServiceRisk.Low, "Microsoft-signed service in a trusted location.");
+        if (microsoft && trustedLocation) return (ServiceRisk.Low, "Microsoft-signed service in a trusted location.");
         if (suspiciousLoc) return (ServiceRisk.High, "Signed, but runs from a suspicious location.");
         return (ServiceRisk.Medium, "Signed third-party service.");
     }
@@ -391,7 +391,7 @@ public sealed partial class MainViewModel
             Log($"Service '{item.Name}' {action} failed: {result.Item2}");
             // Elevation is offered only when the error text contains "denied", and only when the
             // app is not already elevated.
-            if (!IsElevatedMode && result.Item2.Contains("denied", System.StringComparison.OrdinalIgnoreCase))
+            if (!IsElevatedMode && result.Item2.Contains("denied", StringComparison.OrdinalIgnoreCase))
                 EnsureElevated($"{action} the service '{item.Name}'");
             else
                 MessageBox.Show(result.Item2, "Services", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -408,13 +408,13 @@ public sealed partial class MainViewModel
             else
                 Log("The service executable does not exist on disk.");
         }
-        catch (System.Exception ex) { Log($"Could not open file location: {ex.Message}"); }
+        catch (Exception ex) { Log($"Could not open file location: {ex.Message}"); }
     }
 
     private void OpenServicesConsole()
     {
         try { Process.Start(new ProcessStartInfo("services.msc") { UseShellExecute = true }); }
-        catch (System.Exception ex) { Log($"Could not open Services console: {ex.Message}"); }
+        catch (Exception ex) { Log($"Could not open Services console: {ex.Message}"); }
     }
 
     private void TrustService(ServiceItem item, bool toWhitelist)

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Threading;
 using System.Windows;
@@ -119,11 +118,10 @@ public sealed partial class MainViewModel : ObservableObject
     };
     /// <summary>
     /// Used as the first entry of HistoryModuleFilters and as the initial value of
-    /// _historyModuleFilter, which repeats the literal; the two must stay equal for the default to
-    /// match the list.
+    /// _historyModuleFilter.
     /// </summary>
     public const string AllModulesFilter = "All Modules";
-    private string _historyModuleFilter = "All Modules";
+    private string _historyModuleFilter = AllModulesFilter;
 
     private string _historySearch = "";
 
@@ -383,7 +381,7 @@ public sealed partial class MainViewModel : ObservableObject
         // Processes, not only bindings to ProcessesView.
         ProcessesView = CollectionViewSource.GetDefaultView(Processes);
         ProcessesView.Filter = FilterPredicate;
-        ((INotifyCollectionChanged)ProcessesView).CollectionChanged += (_, _) =>
+        ProcessesView.CollectionChanged += (_, _) =>
         {
             UpdateShowingText();
             UpdateSelectedRow();
