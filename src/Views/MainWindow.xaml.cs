@@ -181,7 +181,7 @@ namespace SysSignInspectorPro.Views
                 App.ExitRequested = true;
                 System.Windows.Application.Current.Shutdown();
             }
-            catch (System.ComponentModel.Win32Exception)
+            catch (Win32Exception)
             {
                 // UAC cancelled by the user - carry on with limited visibility, single instance again.
                 (System.Windows.Application.Current as App)?.RetakeSingleInstanceLock();

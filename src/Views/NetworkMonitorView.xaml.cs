@@ -4,7 +4,7 @@ using SysSignInspectorPro.ViewModels;
 
 namespace SysSignInspectorPro.Views
 {
-    public partial class NetworkMonitorView : System.Windows.Controls.UserControl
+    public partial class NetworkMonitorView : UserControl
     {
         /// <summary>
         /// No code-behind logic; the content comes from the XAML and its DataContext.

@@ -63,7 +63,7 @@ namespace SysSignInspectorPro.Views
                 || Has(item.Sha256, q);
         }
 
-        private static bool Has(string? v, string q) => !string.IsNullOrEmpty(v) && v.Contains(q, System.StringComparison.OrdinalIgnoreCase);
+        private static bool Has(string? v, string q) => !string.IsNullOrEmpty(v) && v.Contains(q, StringComparison.OrdinalIgnoreCase);
 
         private void OnSearchChanged(object sender, TextChangedEventArgs e) => _view.Refresh();
 
@@ -90,7 +90,7 @@ namespace SysSignInspectorPro.Views
             SelectedProcesses.AddRange(_items.Where(i => i.PickSelected));
             if (SelectedProcesses.Count == 0)
             {
-                System.Windows.MessageBox.Show(
+                MessageBox.Show(
                     "No process is checked. Tick at least one process to add, or press Cancel.",
                     Title, MessageBoxButton.OK, MessageBoxImage.Information);
                 return;

@@ -12,7 +12,7 @@ namespace SysSignInspectorPro.Views
     using SysSignInspectorPro.Services;
     using System.Linq;
 
-    public partial class ProcessTable : System.Windows.Controls.UserControl
+    public partial class ProcessTable : UserControl
     {
         /// <summary>
         /// The code-behind only handles the pick checkbox; everything else is bound in XAML.

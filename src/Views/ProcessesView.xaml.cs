@@ -5,7 +5,7 @@ using SysSignInspectorPro.ViewModels;
 
 namespace SysSignInspectorPro.Views
 {
-    public partial class ProcessesView : System.Windows.Controls.UserControl
+    public partial class ProcessesView : UserControl
     {
         /// <summary>
         /// No code-behind logic; the content comes from the XAML and its DataContext.

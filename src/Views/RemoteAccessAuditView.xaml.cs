@@ -5,7 +5,7 @@ using SysSignInspectorPro.ViewModels;
 
 namespace SysSignInspectorPro.Views
 {
-    public partial class RemoteAccessAuditView : System.Windows.Controls.UserControl
+    public partial class RemoteAccessAuditView : UserControl
     {
         public RemoteAccessAuditView()
         {
@@ -19,8 +19,8 @@ namespace SysSignInspectorPro.Views
         private void OnOpenActionsClick(object sender, RoutedEventArgs e)
         {
             // Buttons without a context menu are ignored.
-            if (sender is not System.Windows.Controls.Button button
-                || button.ContextMenu is not System.Windows.Controls.ContextMenu menu)
+            if (sender is not Button button
+                || button.ContextMenu is not ContextMenu menu)
             {
                 return;
             }

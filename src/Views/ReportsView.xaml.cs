@@ -2,7 +2,7 @@ using System.Windows.Controls;
 
 namespace SysSignInspectorPro.Views
 {
-    public partial class ReportsView : System.Windows.Controls.UserControl
+    public partial class ReportsView : UserControl
     {
         /// <summary>
         /// No code-behind logic; the content comes from the XAML.

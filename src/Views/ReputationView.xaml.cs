@@ -4,7 +4,7 @@ using SysSignInspectorPro.ViewModels;
 
 namespace SysSignInspectorPro.Views
 {
-    public partial class ReputationView : System.Windows.Controls.UserControl
+    public partial class ReputationView : UserControl
     {
         /// <summary>
         /// No code-behind logic; the content comes from the XAML.

@@ -5,7 +5,7 @@ using SysSignInspectorPro.ViewModels;
 
 namespace SysSignInspectorPro.Views
 {
-    public partial class ScheduledTasksView : System.Windows.Controls.UserControl
+    public partial class ScheduledTasksView : UserControl
     {
         public ScheduledTasksView()
         {
@@ -16,9 +16,9 @@ namespace SysSignInspectorPro.Views
         /// Selects the row under a right click so commands in its context menu act on that row and
         /// not the previously selected one.
         /// </summary>
-        private void OnRowRightClick(object sender, System.Windows.RoutedEventArgs e)
+        private void OnRowRightClick(object sender, RoutedEventArgs e)
         {
-            if (sender is System.Windows.Controls.DataGridRow row)
+            if (sender is DataGridRow row)
             {
                 row.IsSelected = true;
             }

@@ -2,7 +2,7 @@ namespace SysSignInspectorPro.Views
 {
     using System.Windows.Controls;
 
-    public partial class SearchBox : System.Windows.Controls.UserControl
+    public partial class SearchBox : UserControl
     {
         /// <summary>
         /// No code-behind logic; the content comes from the XAML.

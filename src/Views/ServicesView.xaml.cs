@@ -5,7 +5,7 @@ using SysSignInspectorPro.ViewModels;
 
 namespace SysSignInspectorPro.Views
 {
-    public partial class ServicesView : System.Windows.Controls.UserControl
+    public partial class ServicesView : UserControl
     {
         public ServicesView()
         {
@@ -18,7 +18,7 @@ namespace SysSignInspectorPro.Views
         /// </summary>
         private void OnOpenActionsClick(object sender, RoutedEventArgs e)
         {
-            if (sender is System.Windows.Controls.Button button && button.ContextMenu is System.Windows.Controls.ContextMenu menu)
+            if (sender is Button button && button.ContextMenu is ContextMenu menu)
             {
                 if (button.Tag is MainViewModel vm
                     && button.DataContext is ServiceItem item)
